@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+
+namespace NcCodeEditor;
+
+/// <summary>
+/// The whole object is stored as JSON. Properties absent from the file keep the initializer values
+/// below.
+/// </summary>
+public sealed class EditorSettings
+{
+    public string? Language { get; set; }
+    public string? FontFamily { get; set; }
+    public double FontSize { get; set; }
+    public bool WordWrap { get; set; }
+    public bool ShowLineNumbers { get; set; }
+    public string? GCodeColor { get; set; }
+    public string? MCodeColor { get; set; }
+    public string? BlockNumberColor { get; set; }
+    public string? AxisColor { get; set; }
+    public string? NumberColor { get; set; }
+    public string? CommentColor { get; set; }
+    public double? WindowLeft { get; set; }
+    public double? WindowTop { get; set; }
+    public double? WindowWidth { get; set; }
+
+    public int? WindowNormalLeftPixels { get; set; }
+    public int? WindowNormalTopPixels { get; set; }
+    public int? WindowNormalRightPixels { get; set; }
+    public int? WindowNormalBottomPixels { get; set; }
+
+    public double? WindowHeight { get; set; }
+    public bool WindowMaximized { get; set; }
+    public bool IgnoreWhitespaceDifferences { get; set; }
+    public bool IgnoreCommentDifferences { get; set; }
+    public bool IgnorePositiveSignDifferences { get; set; }
+    public string? EngravingDialect { get; set; }
+    /// <summary>
+    /// These engraving defaults apply only when the file lacks the property.
+    /// </summary>
+    public double EngravingStartZ { get; set; } = 5000;
+    public double EngravingCenterX { get; set; } = 2500;
+    public double EngravingCenterY { get; set; } = -500;
+    public double EngravingDepthZ { get; set; } = 20;
+    public double EngravingFontHeight { get; set; } = 40;
+    public double EngravingPlungeFeed { get; set; } = 360;
+    public double EngravingFeed { get; set; } = 1550;
+    public string? EngravingText { get; set; }
+    /// <summary>
+    /// The initializers guard against missing properties, but an explicit JSON null replaces them.
+    /// Normalize repairs only ChannelSyncScenarios.
+    /// </summary>
+    public List<string> FavoriteEditorFunctions { get; set; } = new();
+    public Dictionary<string, string> FavoriteEditorShortcuts { get; set; } = new();
+    public List<ChannelSyncScenario> ChannelSyncScenarios { get; set; } = new();
+    public List<RecentItem> RecentItems { get; set; } = new();
+}

@@ -1,0 +1,8 @@
+namespace NcCodeEditor.Licensing;
+
+internal enum LicenseState
+{
+    Licensed,
+    Trial,
+    Expired
+}

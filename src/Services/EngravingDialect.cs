@@ -1,0 +1,10 @@
+using System.Numerics;
+using NcCodeEditor.IO;
+
+namespace NcCodeEditor.Services;
+
+internal enum EngravingDialect
+{
+    Iso,
+    Heidenhain
+}

@@ -1,0 +1,7 @@
+namespace NcCodeEditor.Services;
+
+internal enum StartupCommandKind
+{
+    OpenFiles,
+    Compare
+}
