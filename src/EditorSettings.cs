@@ -9,16 +9,16 @@ namespace NcCodeEditor;
 public sealed class EditorSettings
 {
     public string? Language { get; set; }
-    public string? FontFamily { get; set; }
-    public double FontSize { get; set; }
+    public string? FontFamily { get; set; } = "Consolas";
+    public double FontSize { get; set; } = 14;
     public bool WordWrap { get; set; }
-    public bool ShowLineNumbers { get; set; }
-    public string? GCodeColor { get; set; }
-    public string? MCodeColor { get; set; }
-    public string? BlockNumberColor { get; set; }
-    public string? AxisColor { get; set; }
-    public string? NumberColor { get; set; }
-    public string? CommentColor { get; set; }
+    public bool ShowLineNumbers { get; set; } = true;
+    public string? GCodeColor { get; set; } = "#1F5FBF";
+    public string? MCodeColor { get; set; } = "#B3261E";
+    public string? BlockNumberColor { get; set; } = "#7A7F87";
+    public string? AxisColor { get; set; } = "#7B3FA8";
+    public string? NumberColor { get; set; } = "#1D2731";
+    public string? CommentColor { get; set; } = "#4F8A5B";
     public double? WindowLeft { get; set; }
     public double? WindowTop { get; set; }
     public double? WindowWidth { get; set; }
