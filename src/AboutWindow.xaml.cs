@@ -29,7 +29,7 @@ public partial class AboutWindow : Window
 
     private void License_Click(object sender, RoutedEventArgs e)
     {
-        new LicenseWindow(forceMode: false) { Owner = this }.ShowDialog();
+        new LicenseWindow(activationRequired: false) { Owner = this }.ShowDialog();
         // The status is refreshed whatever the dialog returned, because activation may have
         // changed the state.
         RefreshLicenseStatus();

@@ -55,7 +55,7 @@ public partial class App : Application
         if (evaluation.State == LicenseState.Expired)
         {
             // Pflichtaktivierung mit vergangenem Trial-Datum.
-            var window = new LicenseWindow(forceMode: true);
+            var window = new LicenseWindow(activationRequired: true);
             if (window.ShowDialog() != true || LicenseManager.Current.State != LicenseState.Licensed)
             {
                 Shutdown();

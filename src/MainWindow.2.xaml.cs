@@ -214,7 +214,7 @@ public partial class MainWindow : Window
     private void UpdateLicenseStatus()
     {
         var state = LicenseManager.Evaluate();
-        if (state.State == LicenseState.Valid)
+        if (state.State == LicenseState.Licensed)
         {
             LicenseButton.ToolTip = "Gültige Lizenz – dauerhaft aktiviert";
             LicenseStatusText.Text = "✓ Gültige Lizenz";

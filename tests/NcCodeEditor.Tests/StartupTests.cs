@@ -1,0 +1,47 @@
+using NcCodeEditor.Services;
+
+namespace NcCodeEditor.Tests;
+
+public class StartupTests
+{
+    [Fact]
+    public void Plain_paths_open_as_documents_and_a_compare_switch_in_any_spelling_compares_two()
+    {
+        var open = StartupCommandParser.Parse(["a.nc", "b.nc", "c.nc"]);
+        Assert.Equal((StartupCommandKind.OpenFiles, null), (open.Kind, open.Error));
+        Assert.Equal(["a.nc", "b.nc", "c.nc"], open.Files);
+
+        foreach (var compareSwitch in new[] { "--COMPARE", "-compare", "/Compare", "--vergleich" })
+        {
+            var compare = StartupCommandParser.Parse([compareSwitch, "left.nc", "right.nc"]);
+            Assert.Equal((StartupCommandKind.Compare, null), (compare.Kind, compare.Error));
+            Assert.Equal(["left.nc", "right.nc"], compare.Files);
+        }
+    }
+
+    [Fact]
+    public void A_compare_switch_with_one_or_three_paths_gives_a_German_error()
+    {
+        Assert.Contains("genau zwei Dateipfade", StartupCommandParser.Parse(["--compare", "only.nc"]).Error);
+        Assert.NotNull(StartupCommandParser.Parse(["a.nc", "--compare", "b.nc", "c.nc"]).Error);
+    }
+
+    [Fact]
+    public void A_second_start_hands_its_arguments_to_the_running_instance()
+    {
+        var received = new TaskCompletionSource<string[]>();
+        Assert.True(SingleInstanceService.StartOrForward([], args => received.TrySetResult(args)));
+        try
+        {
+            Assert.False(SingleInstanceService.StartOrForward(["--compare", "a b.nc", "c.nc"], _ => { }));
+
+            Assert.Null(SingleInstanceService.ForwardingError);
+            Assert.True(received.Task.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(["--compare", "a b.nc", "c.nc"], received.Task.Result);
+        }
+        finally
+        {
+            SingleInstanceService.Stop();
+        }
+    }
+}
