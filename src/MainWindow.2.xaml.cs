@@ -490,7 +490,7 @@ public partial class MainWindow : Window
         document.Editor.Select(
             safeSelectionStart,
             Math.Min(selectionLength, document.Editor.Document.TextLength - safeSelectionStart));
-        FileStatusText.Text = $"{result.ChangedValues} {LocalizationService.Text("Kreisrichtungen getauscht")}";
+        FileStatusText.Text = $"{result.Count} {LocalizationService.Text("Kreisrichtungen getauscht")}";
         document.Editor.Focus();
     }
 
