@@ -81,6 +81,17 @@ public partial class ArcDirectionPreviewWindow : Window
         row.IsSelected = true;
     }
 
+    /// <summary>
+    /// Walks up from the element to the nearest ancestor of type T; text runs, which are not
+    /// visuals, are left through their logical parent.
+    /// </summary>
+    private static T? FindVisualParent<T>(DependencyObject? element) where T : DependencyObject
+    {
+        while (element is not null and not T)
+            element = element is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
+        return element as T;
+    }
+
     private void UpdateStatus() =>
         SelectionStatus.Text =
             $"{_candidates.Count(candidate => candidate.IsSelected)} / {_candidates.Count} " +

@@ -91,7 +91,7 @@ namespace NcCodeEditor
             return panel;
         }
 
-        private void OpenComparisonSides(string? leftPath, string? rightPath)
+        private void OpenComparisonSides(string? leftPath = null, string? rightPath = null)
         {
             // Only when both sides are set is the normal two-file comparison opened; otherwise a
             // tab with one or both sides empty is built.

@@ -18,6 +18,161 @@ namespace NcCodeEditor;
 
 public partial class MainWindow : Window
 {
+    private readonly EditorSettings _settings;
+    private readonly List<DocumentTab> _documents = new();
+    private readonly HomeTab _homeTab = new();
+    private readonly HelpTab _helpTab = new();
+    /// <summary>
+    /// Read by Window_Closing; nothing in the program sets it so far.
+    /// </summary>
+    private bool _shutdownForUpdate;
+    private int _newDocumentCount;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        _settings = SettingsService.Load();
+        RestoreWindowPlacement();
+        InputBindings.Add(new KeyBinding(new Infrastructure.RelayCommand(_ => ShowSearch(false)), Key.F, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new Infrastructure.RelayCommand(_ => ShowSearch(true)), Key.H, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new Infrastructure.RelayCommand(_ => PrintCurrentView()), Key.P, ModifierKeys.Control));
+        RefreshRecentItems();
+        UpdateLicenseStatus();
+        UpdateWindowState();
+    }
+
+    private DocumentTab? ActiveDocument => (DocumentsTab.SelectedItem as TabItem)?.Tag as DocumentTab;
+
+    private TextEditor? Editor => ActiveDocument?.Editor;
+
+    /// <summary>
+    /// The editor that search, copy and paste act on: the plain editor, else the last focused
+    /// editor of a comparison or channel viewer, else its first one.
+    /// </summary>
+    private TextEditor? ActiveSearchEditor => (DocumentsTab.SelectedItem as TabItem)?.Tag switch
+    {
+        DocumentTab document => document.Editor,
+        CompareTab comparison => comparison.LastActiveEditor ?? comparison.Editors.FirstOrDefault(),
+        ChannelViewerTab channelViewer => channelViewer.LastActiveEditor ?? channelViewer.Editors.FirstOrDefault(),
+        _ => null
+    };
+
+    private void CreateNewDocument()
+    {
+        var document = new DocumentTab(null, $"{LocalizationService.Text("Unbenannt")} {++_newDocumentCount}", _settings);
+        document.Editor = CreateEditor(document);
+        AddTab(document);
+    }
+
+    /// <summary>
+    /// An edit marks the document dirty unless the program is setting the text itself (Loading).
+    /// </summary>
+    private TextEditor CreateEditor(DocumentTab document)
+    {
+        var editor = new TextEditor
+        {
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        };
+        editor.TextArea.TextView.LineTransformers.Add(document.Highlighter);
+        ApplySettings(editor, document.Highlighter);
+        editor.TextChanged += (_, _) =>
+        {
+            if (document.Loading || document.IsDirty) return;
+            document.IsDirty = true;
+            UpdateTabHeader(document);
+        };
+        editor.TextArea.Caret.PositionChanged += (_, _) => UpdatePosition();
+        ConfigureEditorFavoriteShortcuts(document, editor);
+        return editor;
+    }
+
+    private void AddTab(DocumentTab document)
+    {
+        _documents.Add(document);
+        document.Tab = new TabItem { Tag = document, Content = CreateDocumentEditorPanel(document) };
+        DocumentsTab.Items.Add(document.Tab);
+        EnsureHomeTab();
+        DocumentsTab.SelectedItem = document.Tab;
+        UpdateTabHeader(document);
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => document.Editor.Focus());
+    }
+
+    /// <summary>
+    /// The title and path above the editor, with the save disk and the chosen favourite functions
+    /// as buttons beside it. The editor is a direct child of the returned panel.
+    /// </summary>
+    private FrameworkElement CreateDocumentEditorPanel(DocumentTab document)
+    {
+        document.EditorTitle = new TextBlock { FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("TextPrimary") };
+        document.EditorPath = new TextBlock { FontSize = 10.5, Foreground = (Brush)FindResource("TextSecondary"), TextTrimming = TextTrimming.CharacterEllipsis };
+        var saveButton = new Button { Content = CreateSaveIcon(), ToolTip = LocalizationService.Text("Speichern"), Width = 30, Height = 28, Padding = new Thickness(6) };
+        saveButton.Click += (_, _) => SaveDocument(false, document);
+        var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Children = { saveButton } };
+        foreach (var function in _settings.FavoriteEditorFunctions)
+        {
+            var action = GetEditorFavoriteAction(document, function);
+            var definition = SettingsWindow.FavoriteFunctions.FirstOrDefault(item => item.Name == function);
+            if (action == null || definition.Name == null) continue;
+            var button = new Button { Content = definition.Symbol, ToolTip = LocalizationService.Text(definition.Label), Width = 30, Height = 28, Margin = new Thickness(5, 0, 0, 0) };
+            button.Click += (_, _) => action();
+            buttons.Children.Add(button);
+        }
+
+        var header = new DockPanel();
+        DockPanel.SetDock(buttons, Dock.Right);
+        header.Children.Add(buttons);
+        header.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { document.EditorTitle, document.EditorPath } });
+        var headerBorder = new Border
+        {
+            Background = (Brush)FindResource("SurfaceAlt"),
+            BorderBrush = (Brush)FindResource("BorderBrush"),
+            BorderThickness = new Thickness(0, 0, 0, 1),
+            Padding = new Thickness(12, 8, 12, 8),
+            Child = header
+        };
+        DockPanel.SetDock(headerBorder, Dock.Top);
+        var panel = new DockPanel();
+        panel.Children.Add(headerBorder);
+        panel.Children.Add(document.Editor);
+        return panel;
+    }
+
+    /// <summary>
+    /// Scrolls the editor to the vertical offset in a short animation, once its visual lines are
+    /// valid; a null offset leaves the view where it is. Nothing in the editors is highlighted
+    /// while they scroll, so suppressHighlightDuringAnimation has nothing to switch off.
+    /// </summary>
+    private static void ApplySmoothScrollWhenStable(TextEditor editor, double? offset, bool suppressHighlightDuringAnimation = false)
+    {
+        if (offset is not { } target) return;
+        var textView = editor.TextArea.TextView;
+        if (!textView.VisualLinesValid)
+        {
+            EventHandler? waitForLayout = null;
+            waitForLayout = (_, _) =>
+            {
+                if (!textView.VisualLinesValid) return;
+                textView.VisualLinesChanged -= waitForLayout;
+                ApplySmoothScrollWhenStable(editor, target, suppressHighlightDuringAnimation);
+            };
+            textView.VisualLinesChanged += waitForLayout;
+            return;
+        }
+
+        const int Frames = 8;
+        var start = editor.VerticalOffset;
+        var frame = 0;
+        EventHandler? animate = null;
+        animate = (_, _) =>
+        {
+            frame++;
+            editor.ScrollToVerticalOffset(start + (target - start) * frame / Frames);
+            if (frame == Frames) CompositionTarget.Rendering -= animate;
+        };
+        CompositionTarget.Rendering += animate;
+    }
+
     private void ConfigureEditorFavoriteShortcuts(DocumentTab document, TextEditor? targetEditor = null)
     {
         var editor = targetEditor ?? document.Editor;
@@ -50,11 +205,11 @@ public partial class MainWindow : Window
     /// </summary>
     private Action? GetEditorFavoriteAction(DocumentTab document, string function) => function switch
     {
-        "InvertCoordinates" => () => InvertSelectionCoordinates(document),
-        "SwapArcDirection" => () => SwapSelectionArcDirection(document),
-        "CreateEngraving" => () => CreateEngravingFromSelection(document),
-        "Find" => () => { FocusSearchField(document, false); ShowSearch(false); },
-        "Replace" => () => { FocusSearchField(document, true); ShowSearch(true); },
+        "InvertCoordinates" => ActionsFor(document).InvertCoordinates,
+        "SwapArcDirection" => ActionsFor(document).SwapArcDirection,
+        "CreateEngraving" => ActionsFor(document).CreateEngraving,
+        "Find" => ActionsFor(document).ShowFind,
+        "Replace" => ActionsFor(document).ShowReplace,
         "Undo" => () => { if (document.Editor.CanUndo) document.Editor.Undo(); },
         "Redo" => () => { if (document.Editor.CanRedo) document.Editor.Redo(); },
         "Copy" => () => document.Editor.Copy(),
@@ -62,6 +217,8 @@ public partial class MainWindow : Window
         "Cut" => () => document.Editor.Cut(),
         _ => null
     };
+
+    private DocumentActions ActionsFor(DocumentTab document) => new() { window = this, document = document };
 
     private void ApplySettings(TextEditor editor, NcHighlightingTransformer highlighter)
     {

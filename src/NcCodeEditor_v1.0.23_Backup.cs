@@ -13,12 +13,8 @@ using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using NcCodeEditor.Comparison;
-using NcCodeEditor.Commands;
-using NcCodeEditor.Coordinate;
 using NcCodeEditor.Models;
 using NcCodeEditor.Services;
-using NcCodeEditor.ViewModels;
-using NcCodeEditor.Views;
 using Microsoft.Win32;
 
 namespace NcCodeEditor;
