@@ -112,10 +112,9 @@ public partial class MainWindow : Window
                 return info?.Kind switch
                 {
                     DiffKind.Unimportant => unimportant,
-                    DiffKind.Added => added,
-                    DiffKind.Removed => removed,
-                    DiffKind.Modified => modified,
-                    _ => info?.SourceLineNumber == lineNumber ? warning : Brushes.Transparent
+                    DiffKind.Missing => removed,
+                    DiffKind.Changed => modified,
+                    _ => info is not null && rowIndex + 1 == lineNumber ? warning : Brushes.Transparent
                 };
             }
 

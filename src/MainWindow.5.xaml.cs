@@ -15,7 +15,7 @@ namespace NcCodeEditor;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class ad
+    private sealed partial class ComparisonEditorContext
     {
         internal void MergeSelection(bool leftToRight)
         {
@@ -30,15 +30,15 @@ public partial class MainWindow : Window
 
             // The snapshot is taken before any change, so undo restores the state as it was before
             // the merge; a new edit also invalidates the redo history.
-            comparisonUndo.Push(nz());
+            comparisonUndo.Push(CurrentComparisonSnapshot());
             comparisonRedo.Clear();
             if (leftToRight)
             {
-                no.comparison.RightDirty = true;
+                comparisonContext.comparison.RightDirty = true;
             }
             else
             {
-                no.comparison.LeftDirty = true;
+                comparisonContext.comparison.LeftDirty = true;
             }
 
             var selectionStart = source.SelectionStart;
@@ -51,14 +51,14 @@ public partial class MainWindow : Window
             var lastLine = source.Document.GetLineByOffset(lastOffset).LineNumber;
             var sourceIsLeft = source == leftEditor;
             // If any selected row has no line on the source side, that row is a gap, and copying
-            // it as text would lose the gap. Those rows are merged as whole lines through og
+            // it as text would lose the gap. Those rows are merged as whole lines through MergeComparisonLines
             // instead, and the snapshot pushed above is dropped again.
             if (Enumerable.Range(startLocation.Line - 1, lastLine - startLocation.Line + 1)
                 .Any(rowIndex => rowIndex < rows.Count && (sourceIsLeft ? rows[rowIndex].Left is null : rows[rowIndex].Right is null)))
             {
-                // The undo entry is removed here, so only what og records stays on the undo stack.
+                // The undo entry is removed here, so only what MergeComparisonLines records stays on the undo stack.
                 comparisonUndo.Pop();
-                og(startLocation.Line - 1, lastLine - 1, leftToRight);
+                MergeComparisonLines(startLocation.Line - 1, lastLine - 1, leftToRight);
                 source.Select(Math.Min(selectionStart, source.Document.TextLength), 0);
                 return;
             }
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             var aligned = LineComparer.Align(Regex.Split(leftText, "\r\n|\n|\r"), Regex.Split(rightText, "\r\n|\n|\r"));
             rows.Clear();
             rows.AddRange(aligned);
-            oa();
+            RebuildDiffInfos();
             // Both editors are rebuilt from the new rows, which keeps line N of each editor on row
             // N of the comparison.
             UpdateComparisonEditorText(leftEditor, rows.Select(row => row.Left));
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
             // The caret offset is clamped because the source text may now be shorter than the old
             // selection start.
             source.Select(Math.Min(selectionStart, source.Document.TextLength), 0);
-            no.ni();
+            comparisonContext.UpdateComparisonTabHeader();
             RefreshDisplay();
         }
 
@@ -110,11 +110,11 @@ public partial class MainWindow : Window
         /// </summary>
         internal void RefreshDisplay()
         {
-            var fontFamily = new FontFamily(no.nh._settings.FontFamily);
+            var fontFamily = new FontFamily(comparisonContext.owner._settings.FontFamily);
             leftEditor.FontFamily = fontFamily;
             rightEditor.FontFamily = fontFamily;
-            leftEditor.FontSize = no.nh._settings.FontSize;
-            rightEditor.FontSize = no.nh._settings.FontSize;
+            leftEditor.FontSize = comparisonContext.owner._settings.FontSize;
+            rightEditor.FontSize = comparisonContext.owner._settings.FontSize;
 
             var differences = 0;
             var unimportant = 0;
@@ -127,9 +127,9 @@ public partial class MainWindow : Window
                 var changed = row.LeftKind != default || row.RightKind != default;
                 var isUnimportant = changed && IsUnimportantDifference(
                     row,
-                    no.nh._settings.IgnoreWhitespaceDifferences,
-                    no.nh._settings.IgnoreCommentDifferences,
-                    no.nh._settings.IgnorePositiveSignDifferences);
+                    comparisonContext.owner._settings.IgnoreWhitespaceDifferences,
+                    comparisonContext.owner._settings.IgnoreCommentDifferences,
+                    comparisonContext.owner._settings.IgnorePositiveSignDifferences);
                 if (changed)
                 {
                     if (isUnimportant)
@@ -163,11 +163,11 @@ public partial class MainWindow : Window
             if (swapped)
             {
                 RenderMergeButtons(mergeCanvas, rows, rightInfos, leftInfos, rightEditor,
-                    (start, end, visualLeftToRight) => og(start, end, !visualLeftToRight));
+                    (start, end, visualLeftToRight) => MergeComparisonLines(start, end, !visualLeftToRight));
                 return;
             }
 
-            RenderMergeButtons(mergeCanvas, rows, leftInfos, rightInfos, leftEditor, og);
+            RenderMergeButtons(mergeCanvas, rows, leftInfos, rightInfos, leftEditor, MergeComparisonLines);
         }
 
         internal void UpdateSelectionMergeArrow()
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
             }
 
             mergeRefreshScheduled = true;
-            no.nh.Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
+            comparisonContext.owner.Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
             {
                 mergeRefreshScheduled = false;
                 refreshAllMergeControls();
@@ -236,8 +236,8 @@ public partial class MainWindow : Window
 
             // The current state goes onto the opposite stack first, so redo after undo, and undo
             // after redo, returns to it.
-            comparisonRedo.Push(nz());
-            ob(comparisonUndo.Pop());
+            comparisonRedo.Push(CurrentComparisonSnapshot());
+            RestoreComparisonSnapshot(comparisonUndo.Pop());
         }
 
         internal void RedoComparison()
@@ -247,8 +247,8 @@ public partial class MainWindow : Window
                 return;
             }
 
-            comparisonUndo.Push(nz());
-            ob(comparisonRedo.Pop());
+            comparisonUndo.Push(CurrentComparisonSnapshot());
+            RestoreComparisonSnapshot(comparisonRedo.Pop());
         }
 
         internal void SwapSides_Click(object sender, RoutedEventArgs e)
@@ -258,29 +258,29 @@ public partial class MainWindow : Window
             // content, so leftEditor always keeps the first file.
             Grid.SetColumn(leftPanel, swapped ? 3 : 1);
             Grid.SetColumn(rightPanel, swapped ? 1 : 3);
-            no.comparison.DisplayName = swapped
-                ? no.rightFileName + " ⇄ " + no.leftFileName
-                : no.leftFileName + " ⇄ " + no.rightFileName;
-            if (no.comparison.Tab is not null)
+            comparisonContext.comparison.DisplayName = swapped
+                ? comparisonContext.rightFileName + " ⇄ " + comparisonContext.leftFileName
+                : comparisonContext.leftFileName + " ⇄ " + comparisonContext.rightFileName;
+            if (comparisonContext.comparison.Tab is not null)
             {
-                no.comparison.Tab.Header = no.nh.CreateComparisonHeader(no.comparison);
+                comparisonContext.comparison.Tab.Header = comparisonContext.owner.CreateComparisonHeader(comparisonContext.comparison);
             }
 
             if (!swapped)
             {
-                no.comparison.Editors = [leftEditor, rightEditor];
+                comparisonContext.comparison.Editors = [leftEditor, rightEditor];
             }
             else
             {
-                no.comparison.Editors = [rightEditor, leftEditor];
+                comparisonContext.comparison.Editors = [rightEditor, leftEditor];
             }
 
             // The recent-comparison entry records the files in their on-screen order.
-            no.nh.AddRecentComparison(
-                swapped ? no.fileNames[1] : no.fileNames[0],
-                swapped ? no.fileNames[0] : no.fileNames[1]);
+            comparisonContext.owner.AddRecentComparison(
+                swapped ? comparisonContext.fileNames[1] : comparisonContext.fileNames[0],
+                swapped ? comparisonContext.fileNames[0] : comparisonContext.fileNames[1]);
             ScheduleMergeRefresh();
-            no.nh.UpdateWindowState();
+            comparisonContext.owner.UpdateWindowState();
         }
 
         /// <summary>
@@ -289,22 +289,22 @@ public partial class MainWindow : Window
         /// </summary>
         internal PrintJob CreatePrintJob()
         {
-            var title = no.comparison.DisplayName;
+            var title = comparisonContext.comparison.DisplayName;
             IReadOnlyList<PrintColumn> columns;
             if (!swapped)
             {
                 columns =
                 [
-                    new PrintColumn(no.leftFileName, leftEditor.Text, dw(leftInfos)),
-                    new PrintColumn(no.rightFileName, rightEditor.Text, dw(rightInfos))
+                    new PrintColumn(comparisonContext.leftFileName, leftEditor.Text, CreatePrintHighlights(leftInfos)),
+                    new PrintColumn(comparisonContext.rightFileName, rightEditor.Text, CreatePrintHighlights(rightInfos))
                 ];
             }
             else
             {
                 columns =
                 [
-                    new PrintColumn(no.rightFileName, rightEditor.Text, dw(rightInfos)),
-                    new PrintColumn(no.leftFileName, leftEditor.Text, dw(leftInfos))
+                    new PrintColumn(comparisonContext.rightFileName, rightEditor.Text, CreatePrintHighlights(rightInfos)),
+                    new PrintColumn(comparisonContext.leftFileName, leftEditor.Text, CreatePrintHighlights(leftInfos))
                 ];
             }
 
@@ -317,14 +317,14 @@ public partial class MainWindow : Window
         /// </summary>
         internal async void ReloadExternallyChangedFile(bool left)
         {
-            var dirty = left ? no.comparison.LeftDirty : no.comparison.RightDirty;
-            var fileName = left ? no.leftFileName : no.rightFileName;
-            no.nh.DocumentsTab.SelectedItem = no.tab;
+            var dirty = left ? comparisonContext.comparison.LeftDirty : comparisonContext.comparison.RightDirty;
+            var fileName = left ? comparisonContext.leftFileName : comparisonContext.rightFileName;
+            comparisonContext.owner.DocumentsTab.SelectedItem = comparisonContext.tab;
             var warning = dirty
                 ? "\n\n" + LocalizationService.Text("Nicht gespeicherte Änderungen auf dieser Seite werden beim Neuladen verworfen.")
                 : string.Empty;
             if (System.Windows.MessageBox.Show(
-                    no.nh,
+                    comparisonContext.owner,
                     $"{LocalizationService.Text("Die Datei wurde außerhalb von NCEdit geändert.")}\n\n{fileName}{warning}\n\n" + LocalizationService.Text("Neue Version jetzt laden?"),
                     LocalizationService.Text("Datei extern geändert"),
                     MessageBoxButton.YesNo,
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
             try
             {
                 comparisonTimer.Restart();
-                var changedLines = await File.ReadAllLinesAsync(left ? no.fileNames[0] : no.fileNames[1], Encoding.UTF8);
+                var changedLines = await File.ReadAllLinesAsync(left ? comparisonContext.fileNames[0] : comparisonContext.fileNames[1], Encoding.UTF8);
                 // The other side is taken from the current rows with gap rows removed, so any
                 // unsaved edits on that side are kept in the realignment.
                 var otherLines = rows
@@ -350,36 +350,36 @@ public partial class MainWindow : Window
                 comparisonTimer.Stop();
                 // The tab may have been closed during the await. In that case the result is
                 // discarded.
-                if (!no.nh.DocumentsTab.Items.Contains(no.tab))
+                if (!comparisonContext.owner.DocumentsTab.Items.Contains(comparisonContext.tab))
                 {
                     return;
                 }
 
                 rows.Clear();
                 rows.AddRange(aligned);
-                oa();
+                RebuildDiffInfos();
                 UpdateComparisonEditorText(leftEditor, rows.Select(row => row.Left));
                 UpdateComparisonEditorText(rightEditor, rows.Select(row => row.Right));
                 if (left)
                 {
-                    no.comparison.LeftDirty = false;
+                    comparisonContext.comparison.LeftDirty = false;
                 }
                 else
                 {
-                    no.comparison.RightDirty = false;
+                    comparisonContext.comparison.RightDirty = false;
                 }
 
                 // The old undo snapshots refer to text that the reload has replaced, so both
                 // histories are cleared.
                 comparisonUndo.Clear();
                 comparisonRedo.Clear();
-                no.ni();
+                comparisonContext.UpdateComparisonTabHeader();
                 RefreshDisplay();
             }
             catch (Exception exception)
             {
                 System.Windows.MessageBox.Show(
-                    no.nh,
+                    comparisonContext.owner,
                     exception.Message,
                     LocalizationService.Text("Datei konnte nicht neu geladen werden"),
                     MessageBoxButton.OK,

@@ -487,7 +487,7 @@ namespace NcCodeEditor
                 RebuildDiffInfos();
                 UpdateComparisonEditorText(leftEditor, rows.Select(row => row.Left));
                 UpdateComparisonEditorText(rightEditor, rows.Select(row => row.Right));
-                oi();
+                RefreshDisplay();
                 comparisonContext.UpdateComparisonTabHeader();
             }
 
@@ -547,7 +547,7 @@ namespace NcCodeEditor
                 UpdateComparisonEditorText(leftEditor, rows.Select(row => row.Left));
                 UpdateComparisonEditorText(rightEditor, rows.Select(row => row.Right));
                 comparisonContext.UpdateComparisonTabHeader();
-                oi();
+                RefreshDisplay();
             }
         }
     }

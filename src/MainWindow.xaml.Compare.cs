@@ -142,7 +142,7 @@ public partial class MainWindow : Window
 
             // The diff runs on a worker thread to keep the window responsive; only the finished
             // rows come back to the UI thread.
-            var rows = await Task.Run(() => DiffEngine.CreateRows(left, right));
+            var rows = await Task.Run(() => LineComparer.Align(left, right));
 
             comparisonTimer.Stop();
 
@@ -157,20 +157,47 @@ public partial class MainWindow : Window
             var leftInfos = rows.Select(r => new DiffLineInfo(r.LeftKind, r.LeftDiffStart, r.LeftDiffLength)).ToList();
             var rightInfos = rows.Select(r => new DiffLineInfo(r.RightKind, r.RightDiffStart, r.RightDiffLength)).ToList();
 
+            // The two contexts hold the comparison's state and do its work: merging, undo, saving,
+            // navigation and reloading. Every control below is hooked to their members.
+            var comparisonContext = new ComparisonContext
+            {
+                comparison = comparison,
+                owner = this,
+                fileNames = fileNames,
+                leftFileName = leftFileName,
+                rightFileName = rightFileName,
+                tab = tab
+            };
+            var context = new ComparisonEditorContext
+            {
+                comparisonContext = comparisonContext,
+                leftLines = left,
+                rightLines = right,
+                rows = rows,
+                leftInfos = leftInfos,
+                rightInfos = rightInfos,
+                comparisonTimer = comparisonTimer,
+                comparisonUndo = new(),
+                comparisonRedo = new()
+            };
+
+            // The hatch marks the placeholder lines that exist only on the other side.
             var leftEditor = CreateComparisonEditor(
                 rows.Select(r => r.Left),
                 leftInfos,
-                lineIndex => lineIndex >= 0 && lineIndex < rows.Count && rows[lineIndex].LeftKind != DiffKind.Equal);
+                context.IsLeftLineMissing);
 
             var rightEditor = CreateComparisonEditor(
                 rows.Select(r => r.Right),
                 rightInfos,
-                lineIndex => lineIndex >= 0 && lineIndex < rows.Count && rows[lineIndex].RightKind != DiffKind.Equal);
+                context.IsRightLineMissing);
 
+            context.leftEditor = leftEditor;
+            context.rightEditor = rightEditor;
             comparison.Editors = new[] { leftEditor, rightEditor };
 
-            leftEditor.GotKeyboardFocus    += (_, _) => comparison.ActiveEditor = leftEditor;
-            rightEditor.GotKeyboardFocus   += (_, _) => comparison.ActiveEditor = rightEditor;
+            leftEditor.GotKeyboardFocus += context.LeftEditor_GotKeyboardFocus;
+            rightEditor.GotKeyboardFocus += context.RightEditor_GotKeyboardFocus;
             SynchronizeScrolling(leftEditor, rightEditor);
 
             var grid = new Grid();
@@ -182,28 +209,26 @@ public partial class MainWindow : Window
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(58) });
             grid.ColumnDefinitions.Add(new ColumnDefinition());
 
-            // Declared before the panels and assigned near the end, so the handlers created in
-            // between capture these variables.
-            ExternalFileMonitor? leftMonitor = null;
-            ExternalFileMonitor? rightMonitor = null;
-
+            // Each panel saves its side, opens another file for it or takes a dropped one.
             var leftPanel = CreateComparePanel(
                 leftFileName,
                 leftEditor,
-                () => ShowChangesInEditor(comparison, true),
-                () => UndoComparisonChanges(comparison),
-                _ => ApplyChangesInteractively(comparison),
+                context.SaveLeft,
+                comparisonContext.SelectLeftFile,
+                comparisonContext.ReplaceLeftFile,
                 fileNames[0]);
 
             var rightPanel = CreateComparePanel(
                 rightFileName,
                 rightEditor,
-                () => ShowChangesInEditor(comparison, false),
-                () => UndoComparisonChanges(comparison),
-                _ => ApplyChangesInteractively(comparison),
+                context.SaveRight,
+                comparisonContext.SelectRightFile,
+                comparisonContext.ReplaceRightFile,
                 fileNames[1]);
 
-            comparison.SaveAll = () => TrySaveComparison(comparison);
+            context.leftPanel = leftPanel;
+            context.rightPanel = rightPanel;
+            comparison.SaveAll = context.SaveBothComparisonSides;
 
             var overview = CreateDiffOverview(rows, leftInfos, rightInfos, leftEditor, rightEditor);
 
@@ -212,6 +237,8 @@ public partial class MainWindow : Window
                 Background = new SolidColorBrush(Color.FromRgb(238, 242, 246)),
                 ClipToBounds = true
             };
+            context.overview = overview;
+            context.mergeCanvas = mergeCanvas;
 
             Grid.SetColumn(overview, 0);
             Grid.SetColumn(leftPanel, 1);
@@ -238,6 +265,7 @@ public partial class MainWindow : Window
             };
 
             toolbar.Children.Add(statisticsText);
+            context.statisticsText = statisticsText;
 
             var previousDifferenceButton = CreateDifferenceNavigationButton(
                 forward: false,
@@ -271,93 +299,49 @@ public partial class MainWindow : Window
             };
             Grid.SetColumn(swapButton, 4);
             toolbar.Children.Add(swapButton);
+            context.showUnimportant = showUnimportant;
 
-            var unimportantVisible = false;
-            var swapped = false;
+            previousDifferenceButton.Click += context.PreviousDiffButton_Click;
+            nextDifferenceButton.Click += context.NextDiffButton_Click;
 
-            // Each undo or redo entry holds the rows together with the show-unimportant and
-            // swapped flags, so restoring an entry also restores how the sides were shown.
-            var comparisonUndo = new Stack<(List<DiffRow> Rows, bool UnimportantVisible, bool Swapped)>();
-            var comparisonRedo = new Stack<(List<DiffRow> Rows, bool UnimportantVisible, bool Swapped)>();
+            // The block arrows, and the selection arrow that replaces them while text is selected.
+            context.refreshMergeButtons = context.DrawMergeButtons;
+            context.refreshAllMergeControls = context.UpdateSelectionMergeArrow;
 
-            // Placeholders give the delegates a value before the local functions are assigned to
-            // them further down.
-            var refreshMergeButtons = new Action(() => { });
-            var refreshAllMergeControls = new Action(() => { });
-
-            previousDifferenceButton.Click += (_, _) => NavigateToPreviousDifference(
-                leftEditor,
-                rightEditor,
-                rows,
-                GetShowUnimportant,
-                () => unimportantVisible);
-
-            nextDifferenceButton.Click += (_, _) => NavigateToNextDifference(
-                leftEditor,
-                rightEditor,
-                rows,
-                GetShowUnimportant,
-                () => unimportantVisible);
-
-            refreshMergeButtons = UpdateDifferenceNavigationButtons;
-            refreshAllMergeControls = () =>
-            {
-                UpdateDifferenceNavigationButtons();
-                UpdateMergeButtons();
-            };
-
-            // Scrolling, selection and resize can fire many times per frame; this flag folds them
-            // into one refresh queued at render priority. It is cleared before the refresh runs,
-            // so a change made during the refresh can queue the next one.
-            var mergeRefreshScheduled = false;
-            Action scheduleMergeRefresh = () =>
-            {
-                if (mergeRefreshScheduled)
-                    return;
-
-                mergeRefreshScheduled = true;
-                _ = Dispatcher.InvokeAsync(() =>
-                {
-                    mergeRefreshScheduled = false;
-                    UpdateDifferenceNavigationButtons();
-                    UpdateMergeButtons();
-                }, System.Windows.Threading.DispatcherPriority.Render);
-            };
-
-            leftEditor.TextArea.TextView.ScrollOffsetChanged += (_, _) => scheduleMergeRefresh();
-            rightEditor.TextArea.TextView.ScrollOffsetChanged += (_, _) => scheduleMergeRefresh();
-            leftEditor.TextArea.SelectionChanged += (_, _) => scheduleMergeRefresh();
-            rightEditor.TextArea.SelectionChanged += (_, _) => scheduleMergeRefresh();
-            mergeCanvas.SizeChanged += (_, _) => scheduleMergeRefresh();
+            // Scrolling, selection and resize can fire many times per frame; the context folds
+            // them into one refresh queued at render priority.
+            leftEditor.TextArea.TextView.ScrollOffsetChanged += context.OnMergeLayoutChanged;
+            rightEditor.TextArea.TextView.ScrollOffsetChanged += context.OnMergeLayoutChanged;
+            leftEditor.TextArea.SelectionChanged += context.OnMergeLayoutChanged;
+            rightEditor.TextArea.SelectionChanged += context.OnMergeLayoutChanged;
+            mergeCanvas.SizeChanged += context.OnMergeLayoutSizeChanged;
             // Toggles between hiding and showing unimportant differences. The button styling
             // follows the state, and the whole comparison is rebuilt.
-            showUnimportant.Click += (_, _) =>
+            showUnimportant.Click += (sender, e) =>
             {
-                unimportantVisible = !unimportantVisible;
-                showUnimportant.Background = unimportantVisible
+                context.ToggleUnimportant_Click(sender, e);
+                showUnimportant.Background = context.unimportantVisible
                     ? (Brush)FindResource("AccentSoftBrush")
                     : new SolidColorBrush(Color.FromRgb(241, 242, 244));
-                showUnimportant.BorderBrush = unimportantVisible
+                showUnimportant.BorderBrush = context.unimportantVisible
                     ? (Brush)FindResource("AccentBrush")
                     : (Brush)FindResource("DarkBorderBrush");
-                showUnimportant.ToolTip = unimportantVisible
+                showUnimportant.ToolTip = context.unimportantVisible
                     ? "Unwichtige Unterschiede ausblenden"
                     : "Unwichtige Unterschiede anzeigen, z. B. Kommentare, Leerzeichen oder Vorzeichen";
-
-                RefreshComparison();
             };
 
-            comparison.RefreshDisplay = RefreshComparison;
-            comparison.CanUndo = () => comparisonUndo.Count > 0;
-            comparison.CanRedo = () => comparisonRedo.Count > 0;
-            comparison.Undo = () => PerformUndo();
-            comparison.Redo = () => PerformRedo();
+            comparison.RefreshDisplay = context.RefreshDisplay;
+            comparison.CanUndo = context.CanUndoComparison;
+            comparison.CanRedo = context.CanRedoComparison;
+            comparison.Undo = context.UndoComparison;
+            comparison.Redo = context.RedoComparison;
 
             // First render of the comparison, before the swap handler is attached and before the
             // file monitors exist.
-            RefreshComparison();
+            context.RefreshDisplay();
 
-            swapButton.Click += (_, _) => PerformSwap();
+            swapButton.Click += context.SwapSides_Click;
 
             // Statusbar am oberen Rand des Vergleichs-Tabs
             var compareStatusBar = new Border
@@ -373,93 +357,15 @@ public partial class MainWindow : Window
             var compareDockPanel = new DockPanel();
             compareDockPanel.Children.Add(compareStatusBar);
             compareDockPanel.Children.Add(grid);
-            comparison.CreatePrintJob = () => CreateComparisonPrintJob(comparison);
+            comparison.CreatePrintJob = context.CreatePrintJob;
 
-            // The monitor callback may come from another thread, so the work is marshalled with
-            // Dispatcher.Invoke. While PauseFileWatchersCount is above zero, outside changes are
-            // ignored, so the app's own writes do not count as outside edits.
-            leftMonitor = new ExternalFileMonitor(fileNames[0], () => Dispatcher.Invoke(() =>
-            {
-                if (comparison.PauseFileWatchersCount > 0)
-                    return;
+            // A change by another program asks whether to reload that side; the monitors are
+            // switched with the tab's selection and acknowledge the comparison's own saves.
+            context.leftMonitor = new ExternalFileMonitor(fileNames[0], context.ReloadLeftFile);
+            context.rightMonitor = new ExternalFileMonitor(fileNames[1], context.ReloadRightFile);
 
-                // If the left side already has unsaved changes, it is only marked. If the right
-                // side has them, live monitoring stops, the view is made read-only and a second
-                // program is asked for. Otherwise monitoring stops and the left side is marked.
-                if (comparison.LeftChanged)
-                {
-                    SetLeftSideChangeState(
-                        comparison,
-                        leftPanel,
-                        true,
-                        "Die linke Datei wurde außerhalb des Editors verändert.");
-                }
-                else if (comparison.RightChanged)
-                {
-                    StopComparisonLiveMonitoring(comparison);
-                    FocusTwoDocumentModel();
-                    SetRightSideChangeState(
-                        comparison,
-                        rightPanel,
-                        true,
-                        "Die rechte Datei wurde außerhalb des Editors verändert. Wählen Sie ein zweites NC-Programm aus.");
-                    ShowComparisonSelectionControls();
-                    UpdateTextWhileLiveMonitoring("Die rechte Datei wurde außerhalb des Editors verändert.", true);
-                    MarkComparisonReadOnlyForMonitoring(comparison);
-                    JumpToNextComparisonDifference();
-                }
-                else
-                {
-                    StopComparisonLiveMonitoring(comparison);
-                    SetLeftSideChangeState(
-                        comparison,
-                        leftPanel,
-                        true,
-                        "Die linke Datei wurde außerhalb des Editors verändert.");
-                }
-            }));
-
-            // Mirrors the left monitor with the sides swapped.
-            rightMonitor = new ExternalFileMonitor(fileNames[1], () => Dispatcher.Invoke(() =>
-            {
-                if (comparison.PauseFileWatchersCount > 0)
-                    return;
-
-                if (comparison.RightChanged)
-                {
-                    SetRightSideChangeState(
-                        comparison,
-                        rightPanel,
-                        true,
-                        "Die rechte Datei wurde außerhalb des Editors verändert.");
-                }
-                else if (comparison.LeftChanged)
-                {
-                    StopComparisonLiveMonitoring(comparison);
-                    FocusTwoDocumentModel();
-                    SetLeftSideChangeState(
-                        comparison,
-                        leftPanel,
-                        true,
-                        "Die linke Datei wurde außerhalb des Editors verändert. Wählen Sie ein zweites NC-Programm aus.");
-                    ShowComparisonSelectionControls();
-                    UpdateTextWhileLiveMonitoring("Die linke Datei wurde außerhalb des Editors verändert.", false);
-                    MarkComparisonReadOnlyForMonitoring(comparison);
-                    JumpToNextComparisonDifference();
-                }
-                else
-                {
-                    StopComparisonLiveMonitoring(comparison);
-                    SetRightSideChangeState(
-                        comparison,
-                        rightPanel,
-                        true,
-                        "Die rechte Datei wurde außerhalb des Editors verändert.");
-                }
-            }));
-
-            comparison.ExternalFileMonitors.Add(leftMonitor);
-            comparison.ExternalFileMonitors.Add(rightMonitor);
+            comparison.ExternalFileMonitors.Add(context.leftMonitor);
+            comparison.ExternalFileMonitors.Add(context.rightMonitor);
 
             // The finished layout replaces the loading preview only after everything is wired. The
             // header is rebuilt, and the pair is recorded as a recent comparison only when it
