@@ -183,7 +183,7 @@ public partial class MainWindow
             var channelFilePaths = fileNames.ToArray();
             var channelLabels = fileNames.Select(path => Path.GetFileName(path) ?? path).ToArray();
             bool splitSingleFile = false;
-            IReadOnlyList<string?>? splitSeparators = null;
+            string? splitSeparators = null;
             if (fileNames.Length == 1)
             {
                 // The preferred scenario is tried first; ToList fixes the order before each
@@ -193,8 +193,8 @@ public partial class MainWindow
                     .ToList()
                     .Select(scenario =>
                     {
-                        var channels = ChannelSyncService.SplitChannels(sourceTexts[0], scenario);
-                        return new { Scenario = scenario, Success = channels != null, Channels = channels };
+                        var success = ChannelFileSplitService.TrySplit(sourceTexts[0], scenario.ChannelSeparators, out var channels);
+                        return new { Scenario = scenario, Success = success, Channels = channels };
                     })
                     .FirstOrDefault(candidate => candidate.Success);
                 // A single file with no matching separator scenario cannot be shown as channels
@@ -209,18 +209,27 @@ public partial class MainWindow
                 sourceTexts = candidate.Channels!.Select(channel => channel.Text).ToArray();
                 // Every channel of a split file points to the same path.
                 channelFilePaths = Enumerable.Repeat(fileNames[0], sourceTexts.Length).ToArray();
-                // Channel names come from the scenario; an empty or missing name falls back to
-                // "Kanal n" counted from 1.
-                channelLabels = candidate.Channels!.Select((channel, index) => _settings.ChannelSyncScenarios.FirstOrDefault(s => s.Id == preferredScenarioId)?.ChannelNames.ElementAtOrDefault(index)?.Name is { Length: > 0 } name ? name : $"Kanal {index + 1}").ToArray();
+                // A scenario names no channels, so they are labelled "Kanal n", counted from 1.
+                channelLabels = candidate.Channels!.Select((channel, index) => $"Kanal {index + 1}").ToArray();
                 channelViewer.DisplayName = $"Channel Viewer ({sourceTexts.Length} Kanäle)";
                 tab.Header = CreateChannelViewerHeader(channelViewer);
             }
             var savedChannelTexts = sourceTexts.ToList();
             var editors = new List<(TextEditor Editor, NcHighlightingTransformer Highlighter)>();
-            bool synchronizationActive = false;
-            bool suppressChannelDirty = false;
-            ICSharpCode.AvalonEdit.TextEditor? lastActiveChannelEditor = null;
             var channelMonitors = new ExternalFileMonitor?[sourceTexts.Length];
+            // The viewer's state and work (saving, synchronizing, reloading) live in these
+            // contexts; the controls below are hooked to their members.
+            var viewerContext = new ChannelViewerContext
+            {
+                lt = new ChannelViewerTabContext { lq = this, channelViewer = channelViewer, fileNames = fileNames },
+                editors = editors,
+                savedChannelTexts = savedChannelTexts,
+                channelFilePaths = channelFilePaths,
+                channelLabels = channelLabels,
+                channelMonitors = channelMonitors,
+                splitSingleFile = splitSingleFile,
+                splitSeparators = splitSeparators
+            };
             var grid = new Grid();
             for (int channelIndex = 0; channelIndex < sourceTexts.Length; channelIndex++)
             {
@@ -236,31 +245,14 @@ public partial class MainWindow
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 180 });
                 int capturedChannelIndex = channelIndex;
                 var editor = CreateChannelEditor(sourceTexts[capturedChannelIndex], out var highlighter);
-                editor.GotKeyboardFocus += (_, _) =>
-                {
-                    // Focus moves caused by synchronization do not change which editor Undo and
-                    // Redo act on.
-                    if (!synchronizationActive)
-                        lastActiveChannelEditor = editor;
-                };
-                editor.TextChanged += (_, _) =>
-                {
-                    // The dirty flag is recomputed per channel, so it reflects only the channel
-                    // edited most recently.
-                    if (!suppressChannelDirty && capturedChannelIndex < savedChannelTexts.Count)
-                        channelViewer.HasUnsavedChanges = !string.Equals(editor.Text, savedChannelTexts[capturedChannelIndex], StringComparison.Ordinal);
-                };
+                var editorContext = new ChannelEditorContext { editor = editor, channelIndex = capturedChannelIndex, filePath = channelFilePaths[capturedChannelIndex], viewer = viewerContext };
+                // Focus decides which editor Undo and Redo act on; an edit updates the channel's
+                // dirty mark against its saved text.
+                editor.GotKeyboardFocus += editorContext.Editor_GotKeyboardFocus;
+                editor.TextChanged += editorContext.Editor_TextChanged;
                 editors.Add((editor, highlighter));
                 string? channelFilePath = channelFilePaths[capturedChannelIndex];
-                var panel = CreateComparePanel(channelLabels[capturedChannelIndex], editor, () =>
-                {
-                    string pendingPath = channelFilePath ?? channelViewer.NcFile?.FilePath ?? "";
-                    string pendingText = editor.Text;
-                    // A detached document tab opens only if no other tab already holds the same
-                    // text with the same path (path case ignored).
-                    if (!DocumentsTab.Items.OfType<TabItem>().Any(t => t != channelViewer.Tab && t.Tag is ChannelViewerTab cv && (cv.SourceText ?? "") == pendingText && string.Equals(cv.NcFile?.FilePath ?? "", pendingPath, StringComparison.OrdinalIgnoreCase)))
-                        AddDocumentTab(new NcFile(pendingPath, pendingText), forceUndefinedName: true, insertAfter: channelViewer.Tab);
-                }, null, null, channelFilePath);
+                var panel = CreateComparePanel(channelLabels[capturedChannelIndex], editor, editorContext.SaveChannel, null, null, channelFilePath);
                 panel.ToolTip = splitSingleFile ? fileNames[0] + " (" + channelLabels[capturedChannelIndex] + ")" : channelFilePaths[capturedChannelIndex];
                 Grid.SetColumn(panel, channelIndex * 2);
                 grid.Children.Add(panel);
@@ -271,276 +263,35 @@ public partial class MainWindow
             channelViewer.Undo = () =>
             {
                 // Without a focused channel yet, Undo and Redo act on the first editor.
-                var target = lastActiveChannelEditor ?? editors[0].Editor;
+                var target = viewerContext.lastActiveChannelEditor ?? editors[0].Editor;
                 target.Undo();
             };
             channelViewer.Redo = () =>
             {
-                var target = lastActiveChannelEditor ?? editors[0].Editor;
+                var target = viewerContext.lastActiveChannelEditor ?? editors[0].Editor;
                 target.Redo();
             };
             var scenarioBox = new ComboBox { Width = 250, DisplayMemberPath = nameof(ChannelSyncScenario.Name), VerticalContentAlignment = VerticalAlignment.Center };
             var scenarioDetails = new TextBlock { Margin = new Thickness(14, 0, 0, 0), Foreground = (Brush)FindResource("TextSecondary"), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
             var synchronizeButton = new Button { Content = "Synchronisieren", Margin = new Thickness(12, 0, 0, 0), Padding = new Thickness(13, 6, 13, 6) };
-            bool suppressScenarioSave = true;
-            List<string>? editableTexts = null;
-            ActiveChannelSynchronization? activeSynchronization = null;
-            var syncTransformers = new List<SyncLineHighlightingTransformer>();
-            Action? stopSynchronizedScrolling = null;
-            void RefreshSyncHighlighting()
-            {
-                foreach (var (editor, _) in editors)
-                    editor.TextArea.TextView.Redraw();
-            }
-            bool UpdateActiveSynchronization()
-            {
-                // Line endings become CRLF (CR and LF alone become LF first, then every LF becomes
-                // CRLF), so "a\rb\nc" becomes "a\r\nb\r\nc" before syncing.
-                editableTexts = editors.Select(item => item.Highlighter.ProcessLineCountOverride(item.Editor.Text.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "\r\n"))).ToList();
-                // A split single file counts as one editable channel, while separate files need
-                // one text per file; otherwise no synchronization is built.
-                int editableChannelCount = splitSingleFile ? 1 : channelFilePaths.Length;
-                var candidate = editableTexts?.Count == editableChannelCount ? ChannelSyncService.BuildActiveSynchronization(editableTexts, _settings.ChannelSyncScenarios, scenarioBox.SelectedItem as ChannelSyncScenario) : null;
-                // Only a candidate whose editable part succeeded is kept, so a failed build leaves
-                // no stale synchronization active.
-                activeSynchronization = candidate?.EditableSuccess == true ? candidate : null;
-                bool fullSuccess = candidate is { Success: true, FullSynchronizationPossible: true };
-                scenarioDetails.Text = activeSynchronization?.Error ?? "";
-                return fullSuccess;
-            }
-            int AlignedContentStart(int lineNumber)
-            {
-                var document = editors[0].Editor.Document;
-                var delimiter = activeSynchronization?.ExtractedRow.Delimiter;
-                // A line past the end or an empty document returns offset 0.
-                if (lineNumber > document.LineCount || document.LineCount == 0) return 0;
-                if (!string.IsNullOrEmpty(delimiter))
-                {
-                    // Searches upward from the given line for the nearest line containing the
-                    // delimiter; line 1 is never searched and serves as the fallback.
-                    for (int number = lineNumber; number > 1; number--)
-                    {
-                        var line = document.GetLineByNumber(number);
-                        if (document.GetText(line).Contains(delimiter, StringComparison.Ordinal))
-                            return line.EndOffset;
-                    }
-                }
-                return document.GetLineByNumber(1).EndOffset;
-            }
-            void SelectPreferredChannelScenario(Guid? scenarioId)
-            {
-                var scenarios = (from scenario in _settings.ChannelSyncScenarios orderby scenario.Name select scenario).ToList();
-                scenarioBox.ItemsSource = scenarios;
-                // Preference order: the requested scenario, then the last used one, then the first
-                // by name; the result is null when no scenarios exist.
-                scenarioBox.SelectedItem = scenarios.FirstOrDefault(scenario => scenario.Id == scenarioId)
-                    ?? scenarios.FirstOrDefault(scenario => scenario.Id == _settings.LastChannelSyncScenarioId)
-                    ?? scenarios.FirstOrDefault();
-            }
+            viewerContext.scenarioBox = scenarioBox;
+            viewerContext.scenarioDetails = scenarioDetails;
+            viewerContext.synchronizeButton = synchronizeButton;
             // A split file has one real file on disk, so only one monitor is created for it, not
-            // one per channel.
+            // one per channel; a change asks whether to reload that file.
             for (int index = 0; index < (splitSingleFile ? 1 : channelFilePaths.Length); index++)
             {
-                int monitoredChannelIndex = index;
-                channelMonitors[index] = new ExternalFileMonitor(channelFilePaths[index]!, () =>
-                {
-                    // Writes done by the viewer itself and files with a pending deletion do not
-                    // count as outside changes.
-                    if (channelMonitors[monitoredChannelIndex]?.InternalSaveInProgress == true || ExternalFileMonitor.IsDeletionPending(_settings, channelFilePaths[monitoredChannelIndex]!)) return;
-                    var path = channelFilePaths[monitoredChannelIndex]!;
-                    var text = File.ReadAllText(path);
-                    // While a reload prompt is already open, further change notices are dropped so
-                    // dialogs do not stack.
-                    if (channelViewer.ExternalFileChangeConfirmationOpen) return;
-                    if (channelViewer.HasUnsavedChanges)
-                    {
-                        channelViewer.ExternalFileChangeConfirmationOpen = true;
-                        // Both callbacks clear the open-prompt flag; the second variant passes
-                        // true to MarkExternalChannelChange.
-                        var decision = ExternalFileReloadPolicy.Decide(Path.GetFileName(path) ?? path, () => { MarkExternalChannelChange(channelViewer, monitoredChannelIndex, text); channelViewer.ExternalFileChangeConfirmationOpen = false; }, () => { MarkExternalChannelChange(channelViewer, monitoredChannelIndex, text, true); channelViewer.ExternalFileChangeConfirmationOpen = false; });
-                        // When the policy asks to save first, the reload runs in the background
-                        // only after every channel was saved.
-                        if (decision.ForceSave && channelViewer.SaveAll?.Invoke() == true && decision.ReloadAfterSave != null)
-                            _ = Dispatcher.BeginInvoke(DispatcherPriority.Background, decision.ReloadAfterSave);
-                        else if (!decision.ForceSave)
-                            channelViewer.ExternalFileChangeConfirmationOpen = false;
-                        return;
-                    }
-                    // With a single path (a single file or a split file) the baseline is not
-                    // updated here.
-                    if (channelFilePaths.Length > 1) savedChannelTexts[monitoredChannelIndex] = text;
-                    ApplyExternalChange(channelViewer, channelFilePaths[monitoredChannelIndex]!, () =>
-                    {
-                        suppressChannelDirty = true;
-                        // Setting the text is not treated as a user edit; the finally block clears
-                        // the flag even if setting the text throws.
-                        try { editors[monitoredChannelIndex].Editor.Text = text; }
-                        finally { suppressChannelDirty = false; }
-                        channelViewer.HasUnsavedChanges = false;
-                    }, blockedByDeletion: editors[monitoredChannelIndex].Highlighter.UserDefinedResults.Any(result => result.ProtectsChannel));
-                });
+                channelMonitors[index] = new ExternalFileMonitor(channelFilePaths[index], new ChannelActionContext { channelIndex = index, viewer = viewerContext }.InvokeChannelAction);
                 channelViewer.ExternalFileMonitors.Add(channelMonitors[index]!);
             }
-            channelViewer.SaveAll = () =>
-            {
-                // Saving is refused while an outside change has removed a protecting EXDEF
-                // position.
-                if (channelViewer.HasPendingExternalDeletion)
-                {
-                    System.Windows.MessageBox.Show("Dieser Channel Viewer kann nicht gespeichert werden, solange eine externe Änderung eine schützende EXDEF-Stelle entfernt hat.", "Speichern gesperrt", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return false;
-                }
-                bool anySaved = false;
-                // For a split file only the first editor is written, since all channels share one
-                // path.
-                for (int i = 0; i < (splitSingleFile ? 1 : editors.Count); i++)
-                {
-                    // Nur ein tatsächlich geänderter Kanal erzeugt einen
-                    // internen Schreibvorgang; der externe Watcher ignoriert diese Dateiänderung.
-                    string? channelPath = channelFilePaths[i];
-                    // Zeilenenden werden auf CRLF normalisiert.
-                    var channelText = editors[i].Editor.Text.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "\r\n");
-                    // Channels whose text matches the effective disk text are skipped, so an
-                    // unchanged channel triggers no write and no watcher event.
-                    if (channelPath == null || !NcFile.HasExternalChanges(channelText, ExternalChangeReviewService.EffectiveDiskText(channelPath, savedChannelTexts[i])))
-                        continue;
-                    // One failed write stops the loop; channels already written stay saved and the
-                    // viewer stays marked as unsaved.
-                    if (!channelMonitors[i]!.SaveInternalUpdate(channelText))
-                        return false;
-                    // The baseline stores the editor text as it stands, while the disk gets the
-                    // CRLF version; the next dirty check compares against the editor text.
-                    savedChannelTexts[i] = editors[i].Editor.Text;
-                    anySaved = true;
-                }
-                channelViewer.HasUnsavedChanges = false;
-                // Returns false when nothing needed saving, even though the unsaved flag has been
-                // cleared.
-                return anySaved;
-            };
-            scenarioBox.SelectionChanged += (_, _) =>
-            {
-                // Keeps the synchronization only when full alignment is possible; partial results
-                // are dropped on a scenario change.
-                activeSynchronization = UpdateActiveSynchronization() ? activeSynchronization : null;
-                synchronizeButton.IsEnabled = activeSynchronization?.Success == true;
-                // Synchronized scrolling is attached only once, at the first selection change;
-                // later changes reuse it through the lambdas, which read current state.
-                stopSynchronizedScrolling ??= ChannelSynchronizedScrollService.Attach(editors.Select(item => item.Editor).ToList(), () => splitSingleFile ? AlignedContentStart : null, () => activeSynchronization is { FullSynchronizationPossible: true }, () => syncTransformers.Any(transformer => transformer.ActiveScenario?.Id == activeSynchronization?.ScenarioId), () => true);
-                // Ein Wechsel zwischen sichtbaren und unsichtbaren Trennern muss
-                // die Zeilenhintergründe sofort neu ermitteln.
-                if (editableTexts?.Count == editors.Count) RefreshSyncHighlighting();
-                // The first selection during setup is not saved as the last scenario;
-                // suppressScenarioSave is cleared only after it.
-                if (!suppressScenarioSave && scenarioBox.SelectedItem is ChannelSyncScenario s) { _settings.LastChannelSyncScenarioId = s.Id; SettingsService.Save(_settings); RefreshRecentItems(); }
-            };
-            SelectPreferredChannelScenario(preferredScenarioId);
-            // Turned off only here, so choosing the startup scenario does not overwrite the saved
-            // last scenario.
-            suppressScenarioSave = false;
-            // Queued at input priority so the click finishes before the editors are rewritten.
-            synchronizeButton.Click += (_, _) => Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
-            {
-                // Aligning needs a full synchronization; a partial one that only allows editing
-                // does nothing here.
-                if (activeSynchronization is not { Success: true, FullSynchronizationPossible: true }) return;
-                bool lineNumbersWereShown = editors[0].Editor.ShowLineNumbers;
-                var firstEditorScrollVertical = editors[0].Editor.TextArea.TextView.ScrollOffset.Y;
-                foreach (var (editor, _) in editors)
-                {
-                    editor.ShowLineNumbers = false;
-                }
-                try
-                {
-                    var alignedTexts = ChannelSyncService.AlignChannels(editableTexts!, activeSynchronization.Alignment!);
-                    for (int index = 0; index < alignedTexts.Count; index++)
-                        alignedTexts[index] = editors[index].Highlighter.ProcessLineCountOverride(alignedTexts[index]).Replace("\r\n", "\n", StringComparison.Ordinal).Replace("\r", "\n", StringComparison.Ordinal).Replace("\n", "\r\n");
-                    // Suppressing the dirty check while every editor is overwritten keeps each
-                    // TextChanged from comparing against a baseline that is replaced right after.
-                    suppressChannelDirty = true;
-                    try
-                    {
-                        for (int index = 0; index < editors.Count; index++)
-                        {
-                            editors[index].Editor.Text = alignedTexts[index];
-                        }
-                        // Same rule as for the recombined text: aligned text becomes the new saved
-                        // state only if the viewer had no unsaved changes, otherwise the older
-                        // baseline is kept for comparison.
-                        savedChannelTexts = channelViewer.HasUnsavedChanges ? savedChannelTexts : alignedTexts.ToList();
-                    }
-                    finally
-                    {
-                        suppressChannelDirty = false;
-                    }
-                    channelViewer.HasUnsavedChanges = !alignedTexts.SequenceEqual(savedChannelTexts);
-                    Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () =>
-                    {
-                        ActiveChannelSynchronization.AlignVerticalScroll(editors.Select(item => item.Editor).ToArray(), firstEditorScrollVertical);
-                        if (splitSingleFile && splitSeparators is { } splitSeparatorsSnapshot)
-                        {
-                            // A single split file is shown as one editor again: the aligned
-                            // channel texts are joined and rebuilt at the visible separators, so
-                            // only the first editor carries the whole file.
-                            var recombinedText = ChannelSyncService.RecombineByVisibleSeparators(string.Concat(alignedTexts), splitSeparatorsSnapshot);
-                            suppressChannelDirty = true;
-                            try
-                            {
-                                editors[0].Editor.Text = recombinedText;
-                            }
-                            finally
-                            {
-                                suppressChannelDirty = false;
-                            }
-                            // The saved baseline moves to the recombined text only when nothing
-                            // was unsaved before, so pre-existing edits stay marked as unsaved
-                            // after synchronizing.
-                            savedChannelTexts = channelViewer.HasUnsavedChanges ? savedChannelTexts : [recombinedText];
-                            channelViewer.HasUnsavedChanges = recombinedText != savedChannelTexts[0];
-                            editors[0].Highlighter.RecalculateResults(editors[0].Editor.TextArea.TextView);
-                        }
-                        bool hasVisibleAlignedSeparator = alignedTexts.Any(text => text.Split('\n').Any(line => line.TrimStart().StartsWith(activeSynchronization!.ExtractedRow.Delimiter, StringComparison.Ordinal)));
-                        ActiveChannelSynchronization.AlignVerticalScroll(editors.Select(item => item.Editor).ToArray(), firstEditorScrollVertical);
-                        editors[0].Editor.ShowLineNumbers = lineNumbersWereShown;
-                        for (int index = 0; index < editors.Count; index++)
-                        {
-                            // Keeps only highlights whose line still exists in the aligned text
-                            // and still starts with the delimiter; LineNumber is 1-based, so line
-                            // 1 maps to index 0 of the split.
-                            var c = editors[index].Highlighter.SyncLineHighlights.Where(item => item.LineNumber >= 1 && item.LineNumber <= alignedTexts[index].Split('\n').Length && alignedTexts[index].Split('\n')[item.LineNumber - 1].TrimStart().StartsWith(activeSynchronization!.ExtractedRow.Delimiter, StringComparison.Ordinal)).ToList();
-                            // When any aligned separator is visible, one more highlight is added
-                            // for line N+1, where N is the length of the first line; for a first
-                            // line "%" that is line 2.
-                            editors[index].Highlighter.SyncLineHighlights = hasVisibleAlignedSeparator ? [.. c, new SyncLineHighlight(alignedTexts[index].TakeWhile(ch => ch != '\n').Length + 1)] : c;
-                        }
-                        RefreshSyncHighlighting();
-                        // A caret at offset 0 can pull the view back to the top after refocusing,
-                        // so the scroll position is applied once more in that case.
-                        if (editors[0].Editor.CaretOffset == 0) ActiveChannelSynchronization.AlignVerticalScroll(editors.Select(item => item.Editor).ToArray(), firstEditorScrollVertical);
-                        var firstEditor = editors[0].Editor;
-                        firstEditor.FontFamily = DocumentTabService.EditorFontFamilies[_settings.EditorFontIndex];
-                        firstEditor.Focus();
-                        // The font is set again and the view redrawn at input priority, after the
-                        // focus change, so the first editor renders with the configured font.
-                        _ = Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
-                        {
-                            if (channelViewer.RefreshDisplay != null)
-                                channelViewer.RefreshDisplay();
-                            else
-                            {
-                                firstEditor.TextArea.InvalidateVisual();
-                                firstEditor.TextArea.TextView.InvalidateVisual();
-                            }
-                            firstEditor.FontFamily = DocumentTabService.EditorFontFamilies[_settings.EditorFontIndex];
-                        });
-                    });
-                }
-                finally { 
-                    // Line numbers were switched off during alignment; the finally block restores
-                    // them even if AlignChannels throws.
-                    foreach (var (editor, _) in editors) { editor.ShowLineNumbers = lineNumbersWereShown; }
-                }
-            });
+            channelViewer.SaveAll = viewerContext.SaveAllChannels;
+            scenarioBox.SelectionChanged += viewerContext.ScenarioBox_SelectionChanged;
+            // The first selection during setup is not recorded as a recent entry; the entry is
+            // added once below.
+            viewerContext.suppressScenarioSave = true;
+            viewerContext.ReloadScenarios(preferredScenarioId);
+            viewerContext.suppressScenarioSave = false;
+            synchronizeButton.Click += viewerContext.SynchronizeButton_Click;
             var toolbar = new Grid();
             toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -555,8 +306,8 @@ public partial class MainWindow
             var viewerPanel = new DockPanel();
             viewerPanel.Children.Add(toolbarBorder);
             viewerPanel.Children.Add(grid);
-            channelViewer.RefreshDisplay = () => { foreach (var (editor, _) in editors) { editor.TextArea.InvalidateVisual(); editor.TextArea.TextView.InvalidateVisual(); } };
-            channelViewer.CreatePrintJob = () => CreateChannelViewerPrintJob(channelViewer.DisplayName, channelLabels, editors.Select(item => item.Editor).ToList());
+            channelViewer.RefreshDisplay = viewerContext.ApplyChannelSettings;
+            channelViewer.CreatePrintJob = viewerContext.CreatePrintJob;
             tab.Content = viewerPanel;
             AddRecentChannelViewer(fileNames, (scenarioBox.SelectedItem as ChannelSyncScenario)?.Id);
         }
@@ -584,5 +335,134 @@ public partial class MainWindow
         // The caret starts at the top of a new editor.
         editor.CaretOffset = 0;
         return editor;
+    }
+
+    /// <summary>
+    /// The window, the tab and the opened files of one channel viewer, as ComparisonContext holds
+    /// them for a comparison.
+    /// </summary>
+    private sealed class ChannelViewerTabContext
+    {
+        public MainWindow lq = null!;
+        public ChannelViewerTab channelViewer = null!;
+        public string[] fileNames = null!;
+    }
+
+    private sealed partial class ChannelViewerContext
+    {
+        public ChannelViewerTabContext lt = null!;
+        public List<(TextEditor Editor, NcHighlightingTransformer Highlighter)> editors = null!;
+        /// <summary>
+        /// Per channel, the text as last loaded or saved; an editor that differs is dirty.
+        /// </summary>
+        public List<string> savedChannelTexts = null!;
+        /// <summary>
+        /// Per channel, its file; every channel of a split file holds the same path.
+        /// </summary>
+        public string[] channelFilePaths = null!;
+        public string[] channelLabels = null!;
+        /// <summary>
+        /// Per file, its monitor; a split file has only the first.
+        /// </summary>
+        public ExternalFileMonitor?[] channelMonitors = null!;
+        public bool splitSingleFile;
+        /// <summary>
+        /// The separators a split file was split with, to split it again on a reload.
+        /// </summary>
+        public string? splitSeparators;
+        public ComboBox scenarioBox = null!;
+        public TextBlock scenarioDetails = null!;
+        public Button synchronizeButton = null!;
+        /// <summary>
+        /// While synchronized, the editable texts the aligned ones replaced.
+        /// </summary>
+        public List<string>? editableTexts;
+        public ChannelSynchronizationResult? activeSynchronization;
+        public List<SyncLineHighlightingTransformer> syncTransformers = [];
+        public Action? stopSynchronizedScrolling;
+        public bool synchronizationActive;
+        public bool suppressChannelDirty;
+        public bool suppressScenarioSave;
+        public TextEditor? lastActiveChannelEditor;
+
+        /// <summary>
+        /// Ends the synchronized view, if one is shown: the editors get their editable texts back
+        /// without changing the dirty marks, become editable again and lose the marker highlights
+        /// and the joint scrolling.
+        /// </summary>
+        internal void md()
+        {
+            if (!synchronizationActive) return;
+            suppressChannelDirty = true;
+            for (var index = 0; index < editors.Count; index++)
+            {
+                var editor = editors[index].Editor;
+                if (editableTexts != null) editor.Text = editableTexts[index];
+                editor.IsReadOnly = false;
+                foreach (var transformer in syncTransformers)
+                    editor.TextArea.TextView.LineTransformers.Remove(transformer);
+                editor.TextArea.TextView.Redraw();
+            }
+            suppressChannelDirty = false;
+            syncTransformers.Clear();
+            stopSynchronizedScrolling?.Invoke();
+            stopSynchronizedScrolling = null;
+            editableTexts = null;
+            activeSynchronization = null;
+            synchronizationActive = false;
+            synchronizeButton.Content = "Synchronisieren";
+            ShowScenarioDetails(scenarioBox.SelectedItem as ChannelSyncScenario);
+        }
+
+        /// <summary>
+        /// Called by the monitor of a channel's file after another program changed it: asks
+        /// whether to reload, warning when unsaved edits would be lost, and on yes ends the
+        /// synchronized view and loads the file as the channel's text and saved state. A split
+        /// file is split again with its separators and reloads every channel. Errors are shown.
+        /// </summary>
+        internal void me(int channelIndex)
+        {
+            var path = channelFilePaths[channelIndex];
+            var reloaded = splitSingleFile ? Enumerable.Range(0, editors.Count).ToList() : [channelIndex];
+            lt.lq.DocumentsTab.SelectedItem = lt.channelViewer.Tab;
+            var warning = reloaded.Any(lt.channelViewer.DirtyChannels.Contains)
+                ? "\n\n" + LocalizationService.Text("Nicht gespeicherte Änderungen in diesem Kanal werden beim Neuladen verworfen.")
+                : string.Empty;
+            if (MessageBox.Show(
+                    lt.lq,
+                    $"{LocalizationService.Text("Die Datei wurde außerhalb von NCEdit geändert.")}\n\n{Path.GetFileName(path)}{warning}\n\n" + LocalizationService.Text("Neue Version jetzt laden?"),
+                    LocalizationService.Text("Datei extern geändert"),
+                    MessageBoxButton.YesNo,
+                    MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            try
+            {
+                var text = NcFileService.ReadText(path);
+                IReadOnlyList<SplitChannel> channels = [];
+                if (splitSingleFile && (!ChannelFileSplitService.TrySplit(text, splitSeparators, out channels) || channels.Count != editors.Count))
+                    throw new InvalidOperationException(LocalizationService.Text("Die geänderte Datei lässt sich nicht mehr in dieselben Kanäle aufteilen."));
+                md();
+                suppressChannelDirty = true;
+                foreach (var index in reloaded)
+                {
+                    var channelText = splitSingleFile ? channels[index].Text : text;
+                    editors[index].Editor.Text = channelText;
+                    savedChannelTexts[index] = channelText;
+                    lt.channelViewer.DirtyChannels.Remove(index);
+                }
+                suppressChannelDirty = false;
+                if (lt.channelViewer.Tab != null)
+                    lt.channelViewer.Tab.Header = lt.lq.CreateChannelViewerHeader(lt.channelViewer);
+                lt.lq.UpdateWindowState();
+            }
+            catch (Exception exception)
+            {
+                suppressChannelDirty = false;
+                MessageBox.Show(lt.lq, exception.Message, LocalizationService.Text("Datei konnte nicht neu geladen werden"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
     }
 }
