@@ -65,6 +65,9 @@ public partial class App : Application
 
         var mainWindow = new MainWindow();
         MainWindow = mainWindow;
+        // Until now a closed dialog (the licence window) must not end the app; from here on,
+        // closing the main window does.
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         mainWindow.Show();
         ProcessStartupArguments(mainWindow, e.Args);
         // The startup's own arguments are processed first, then queued forwarded ones, in arrival

@@ -351,7 +351,18 @@ public partial class MainWindow : Window
 
     private void Open_Click(object sender, RoutedEventArgs e) => OpenDocuments();
 
-    private void Save_Click(object sender, RoutedEventArgs e) => SaveDocument();
+    /// <summary>
+    /// A comparison or channel viewer saves all its changed files; a document saves itself.
+    /// </summary>
+    private void Save_Click(object sender, RoutedEventArgs e)
+    {
+        switch ((DocumentsTab.SelectedItem as TabItem)?.Tag)
+        {
+            case CompareTab comparison: comparison.SaveAll?.Invoke(); break;
+            case ChannelViewerTab channelViewer: channelViewer.SaveAll?.Invoke(); break;
+            default: SaveDocument(); break;
+        }
+    }
 
     private void SaveAs_Click(object sender, RoutedEventArgs e) => SaveDocument(true);
 
