@@ -358,8 +358,7 @@ public partial class MainWindow : Window
     {
         switch ((DocumentsTab.SelectedItem as TabItem)?.Tag)
         {
-            case CompareTab comparison: comparison.SaveAll?.Invoke(); break;
-            case ChannelViewerTab channelViewer: channelViewer.SaveAll?.Invoke(); break;
+            case WorkspaceTab workspace: workspace.SaveAll?.Invoke(); break;
             default: SaveDocument(); break;
         }
     }

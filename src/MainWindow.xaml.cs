@@ -52,8 +52,7 @@ public partial class MainWindow : Window
     private TextEditor? ActiveSearchEditor => (DocumentsTab.SelectedItem as TabItem)?.Tag switch
     {
         DocumentTab document => document.Editor,
-        CompareTab comparison => comparison.LastActiveEditor ?? comparison.Editors.FirstOrDefault(),
-        ChannelViewerTab channelViewer => channelViewer.LastActiveEditor ?? channelViewer.Editors.FirstOrDefault(),
+        WorkspaceTab workspace => workspace.LastActiveEditor ?? workspace.Editors.FirstOrDefault(),
         _ => null
     };
 
