@@ -29,15 +29,16 @@ public class StartupTests
     [Fact]
     public void A_second_start_hands_its_arguments_to_the_running_instance()
     {
-        var received = new TaskCompletionSource<string[]>();
-        Assert.True(SingleInstanceService.StartOrForward([], args => received.TrySetResult(args)));
+        string[]? received = null;
+        using var arrived = new ManualResetEventSlim();
+        Assert.True(SingleInstanceService.StartOrForward([], args => { received = args; arrived.Set(); }));
         try
         {
             Assert.False(SingleInstanceService.StartOrForward(["--compare", "a b.nc", "c.nc"], _ => { }));
 
             Assert.Null(SingleInstanceService.ForwardingError);
-            Assert.True(received.Task.Wait(TimeSpan.FromSeconds(10)));
-            Assert.Equal(["--compare", "a b.nc", "c.nc"], received.Task.Result);
+            Assert.True(arrived.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(["--compare", "a b.nc", "c.nc"], received!);
         }
         finally
         {
