@@ -6,7 +6,8 @@ namespace NcCodeEditor.Services;
 /// <summary>
 /// Reads and writes NC programs as text. Line endings are kept as they are, and a file keeps its
 /// encoding when it is written back: a byte order mark stays, and a file that is not UTF-8 is
-/// read and written as Latin-1, which many controls use.
+/// read and written as Latin-1, which many controls use, unless the text holds characters Latin-1
+/// cannot store; then it is written as UTF-8 so nothing is lost.
 /// </summary>
 internal static class NcFileService
 {
@@ -22,6 +23,8 @@ internal static class NcFileService
     public static void WriteText(string path, string text)
     {
         var encoding = File.Exists(path) ? DetectEncoding(File.ReadAllBytes(path), out _) : StrictUtf8;
+        if (encoding == Encoding.Latin1 && text.Any(character => character > '\u00FF'))
+            encoding = StrictUtf8;
         var bytes = encoding.GetPreamble().Concat(encoding.GetBytes(text)).ToArray();
         File.WriteAllBytes(path, bytes);
     }

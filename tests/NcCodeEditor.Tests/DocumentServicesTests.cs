@@ -19,6 +19,8 @@ public class NcFileServiceTests
         Assert.Equal("N10 (MASSE ÄÖÜß)\r\nG0 X1\nG1 X2\rM30", text);
         NcFileService.WriteText(latin1, text + "\r\n(µ)");
         Assert.Equal(Encoding.Latin1.GetBytes(text + "\r\n(µ)"), File.ReadAllBytes(latin1));
+        NcFileService.WriteText(latin1, "(5 €)");
+        Assert.Equal(Encoding.UTF8.GetBytes("(5 €)"), File.ReadAllBytes(latin1));
 
         var withBom = NewFile();
         File.WriteAllBytes(withBom, [0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes("G0 (€)")]);
