@@ -323,12 +323,7 @@ public partial class MainWindow : Window
             var warning = dirty
                 ? "\n\n" + LocalizationService.Text("Nicht gespeicherte Änderungen auf dieser Seite werden beim Neuladen verworfen.")
                 : string.Empty;
-            if (System.Windows.MessageBox.Show(
-                    comparisonContext.owner,
-                    $"{LocalizationService.Text("Die Datei wurde außerhalb von NCEdit geändert.")}\n\n{fileName}{warning}\n\n" + LocalizationService.Text("Neue Version jetzt laden?"),
-                    LocalizationService.Text("Datei extern geändert"),
-                    MessageBoxButton.YesNo,
-                    MessageBoxImage.Question) != MessageBoxResult.Yes)
+            if (!comparisonContext.owner.ConfirmReloadAfterExternalChange(fileName, warning))
             {
                 return;
             }

@@ -428,12 +428,7 @@ public partial class MainWindow
             var warning = reloaded.Any(lt.channelViewer.DirtyChannels.Contains)
                 ? "\n\n" + LocalizationService.Text("Nicht gespeicherte Änderungen in diesem Kanal werden beim Neuladen verworfen.")
                 : string.Empty;
-            if (MessageBox.Show(
-                    lt.lq,
-                    $"{LocalizationService.Text("Die Datei wurde außerhalb von NCEdit geändert.")}\n\n{Path.GetFileName(path)}{warning}\n\n" + LocalizationService.Text("Neue Version jetzt laden?"),
-                    LocalizationService.Text("Datei extern geändert"),
-                    MessageBoxButton.YesNo,
-                    MessageBoxImage.Question) != MessageBoxResult.Yes)
+            if (!lt.lq.ConfirmReloadAfterExternalChange(Path.GetFileName(path), warning))
             {
                 return;
             }

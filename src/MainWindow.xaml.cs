@@ -308,10 +308,7 @@ public partial class MainWindow : Window
             if (document.Tab == null || !DocumentsTab.Items.Contains(document.Tab)) return;
             DocumentsTab.SelectedItem = document.Tab;
             var unsaved = document.IsDirty ? "\n\n" + LocalizationService.Text("Nicht gespeicherte Änderungen im Editor werden beim Neuladen verworfen.") : string.Empty;
-            var result = MessageBox.Show(this,
-                $"{LocalizationService.Text("Die Datei wurde außerhalb von NCEdit geändert.")}\n\n{document.DisplayName}{unsaved}\n\n" + LocalizationService.Text("Neue Version jetzt laden?"),
-                LocalizationService.Text("Datei extern geändert"), MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (result != MessageBoxResult.Yes || string.IsNullOrWhiteSpace(document.FilePath)) return;
+            if (!ConfirmReloadAfterExternalChange(document.DisplayName, unsaved) || string.IsNullOrWhiteSpace(document.FilePath)) return;
             try
             {
                 var selectionOffset = document.Editor.CaretOffset;
@@ -337,6 +334,15 @@ public partial class MainWindow : Window
         });
         UpdateExternalFileMonitoring(false);
     }
+
+    /// <summary>
+    /// Asks whether to load a file that another program changed; unsavedWarning, when not empty,
+    /// says which edits the reload would discard.
+    /// </summary>
+    private bool ConfirmReloadAfterExternalChange(string fileName, string unsavedWarning) =>
+        MessageBox.Show(this,
+            $"{LocalizationService.Text("Die Datei wurde außerhalb von NCEdit geändert.")}\n\n{fileName}{unsavedWarning}\n\n" + LocalizationService.Text("Neue Version jetzt laden?"),
+            LocalizationService.Text("Datei extern geändert"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
     private bool SaveDocument(bool saveAs = false, DocumentTab? document = null)
     {
