@@ -8,7 +8,7 @@ namespace NcCodeEditor;
 /// </summary>
 public sealed class EditorSettings
 {
-    public string? Language { get; set; }
+    public string? Language { get; set; } = "de";
     public string? FontFamily { get; set; } = "Consolas";
     public double FontSize { get; set; } = 14;
     public bool WordWrap { get; set; }

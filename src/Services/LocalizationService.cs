@@ -60,7 +60,9 @@ internal static class LocalizationService
 
     private static void TranslateInlines(InlineCollection inlines)
     {
-        foreach (var inline in inlines)
+        // A copy is walked: setting a run's text changes the collection, and WPF's enumerator
+        // would throw on its next step.
+        foreach (var inline in inlines.ToList())
         {
             if (inline is Run run) run.Text = Text(run.Text);
             else if (inline is Span span) TranslateInlines(span.Inlines);
