@@ -152,7 +152,7 @@ internal static class LicenseManager
 
     /// <summary>
     /// The recorded first start; a missing record starts the trial now, and a record that does not
-    /// read as a date counts as a trial long over.
+    /// read as a date, or cannot be read or written, counts as a trial long over.
     /// </summary>
     private static DateTime ReadOrStartTrial(DateTime now)
     {
@@ -167,7 +167,8 @@ internal static class LicenseManager
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            // Without a writable profile the trial counts from this start.
+            // A first start that cannot be recorded counts as a trial long over, like an unreadable record.
+            return DateTime.MinValue;
         }
 
         return now;

@@ -55,7 +55,9 @@ internal static class SingleInstanceService
         {
             using var client = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
             client.Connect(5000);
-            JsonSerializer.Serialize(client, args);
+            // The running instance has its own working folder, so a path of an existing file is
+            // sent as this process resolves it; switches and anything else go as they are.
+            JsonSerializer.Serialize(client, args.Select(arg => File.Exists(arg) ? Path.GetFullPath(arg) : arg).ToArray());
             return null;
         }
         catch (Exception exception)

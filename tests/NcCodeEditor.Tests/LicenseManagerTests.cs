@@ -48,6 +48,20 @@ public class LicenseManagerTests
     }
 
     [Fact]
+    public void A_trial_whose_first_start_cannot_be_recorded_has_expired()
+    {
+        Directory.CreateDirectory(TrialFile);
+        try
+        {
+            Assert.Equal(LicenseState.Expired, LicenseManager.Evaluate().State);
+        }
+        finally
+        {
+            Directory.Delete(TrialFile);
+        }
+    }
+
+    [Fact]
     public void Activate_refuses_each_bad_key_with_its_message_and_keeps_the_state()
     {
         var before = LicenseManager.Evaluate();

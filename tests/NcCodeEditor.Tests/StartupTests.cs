@@ -31,18 +31,21 @@ public class StartupTests
     {
         string[]? received = null;
         using var arrived = new ManualResetEventSlim();
+        var relativePath = $"forwarded-{Guid.NewGuid():N}.nc";
+        File.WriteAllText(relativePath, "G0 X0");
         Assert.True(SingleInstanceService.StartOrForward([], args => { received = args; arrived.Set(); }));
         try
         {
-            Assert.False(SingleInstanceService.StartOrForward(["--compare", "a b.nc", "c.nc"], _ => { }));
+            Assert.False(SingleInstanceService.StartOrForward(["--compare", "a b.nc", relativePath], _ => { }));
 
             Assert.Null(SingleInstanceService.ForwardingError);
             Assert.True(arrived.Wait(TimeSpan.FromSeconds(10)));
-            Assert.Equal(["--compare", "a b.nc", "c.nc"], received!);
+            Assert.Equal(["--compare", "a b.nc", Path.GetFullPath(relativePath)], received!);
         }
         finally
         {
             SingleInstanceService.Stop();
+            File.Delete(relativePath);
         }
     }
 }
