@@ -152,6 +152,8 @@ public partial class MainWindow : Window
         // Settings are saved once the dialog is confirmed, before they are applied to the open
         // editors.
         SettingsService.Save(_settings);
+        // The dialog hands back a new recent list, so the start page's entries are rebuilt from it.
+        RefreshRecentItems();
         foreach (var document in _documents)
         {
             ApplySettings(document.Editor, document.Highlighter);

@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             // A gesture string that cannot be parsed is skipped instead of stopping the loop, so
             // one bad setting does not disable the other shortcuts.
             try { gesture = new KeyGestureConverter().ConvertFromInvariantString(gestureText) as KeyGesture; }
-            catch (NotSupportedException) { continue; }
+            catch (Exception exception) when (exception is NotSupportedException or ArgumentException) { continue; }
             if (gesture == null)
                 continue;
             // Function names without a matching action in GetEditorFavoriteAction are ignored.
