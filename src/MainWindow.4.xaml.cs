@@ -141,15 +141,14 @@ public partial class MainWindow : Window
                 mark(i + 1, 1, colorFor(rightInfos, i, rightEditor.TextArea.Caret.Line, modified, unimportant, added, removed, warning));
             }
 
-            // The caret markers are drawn with a height of rows.Count lines, then clipped to the
-            // canvas bottom by mark.
+            // The caret markers are one line tall, like the row markers, so they hide no marker below.
             mark(
                 leftEditor.TextArea.Caret.Line,
-                rows.Count,
+                1,
                 colorFor(leftInfos, leftEditor.TextArea.Caret.Line - 1, leftEditor.TextArea.Caret.Line, modified, unimportant, added, removed, warning));
             mark(
                 rightEditor.TextArea.Caret.Line,
-                rows.Count,
+                1,
                 colorFor(rightInfos, rightEditor.TextArea.Caret.Line - 1, rightEditor.TextArea.Caret.Line, modified, unimportant, added, removed, warning));
 
             // The viewport box is sized from the right editor's visible lines and kept at least 8
