@@ -74,6 +74,7 @@ public partial class MainWindow : Window
             IsHitTestVisible = false
         };
         bool dragging = false;
+        double? pendingRightOffset = null;
 
         void draw()
         {
@@ -194,6 +195,10 @@ public partial class MainWindow : Window
             }
             else if (!rightEditor.TextArea.TextView.VisualLinesValid)
             {
+                // The latest target waits for the layout; the handler is attached once however
+                // often a drag lands here.
+                pendingRightOffset = target * lineHeight;
+                rightEditor.TextArea.TextView.VisualLinesChanged -= OnRightViewLayoutChanged;
                 rightEditor.TextArea.TextView.VisualLinesChanged += OnRightViewLayoutChanged;
                 rightEditor.InvalidateMeasure();
                 rightEditor.InvalidateVisual();
@@ -213,9 +218,7 @@ public partial class MainWindow : Window
                 return;
             }
             rightEditor.TextArea.TextView.VisualLinesChanged -= OnRightViewLayoutChanged;
-            // Null target here, as passed to ApplySmoothScrollWhenStable; the computed target is
-            // not handed on from this path.
-            MainWindow.ApplySmoothScrollWhenStable(rightEditor, null, suppressHighlightDuringAnimation: true);
+            MainWindow.ApplySmoothScrollWhenStable(rightEditor, pendingRightOffset, suppressHighlightDuringAnimation: true);
         }
 
         // Redraws follow the left editor's scrolling and layout, while clicks move the right

@@ -289,14 +289,11 @@ namespace NcCodeEditor
                 // In split mode the whole joined file is written, so saving one channel saves all
                 // channels and clears every dirty mark.
                 var text = viewer.splitSingleFile ? ChannelFileSplitService.Join(viewer.editors.Select(item => item.Item1.Text)) : editor.Text;
-                // All channel monitors are acknowledged, because in split mode the channels may
-                // share the file that was just written.
+                // Only the monitor of the file just written is acknowledged; a split file has its
+                // one monitor at index 0, so a change to another channel's file is still reported.
                 if (!viewer.lt.lq.SaveChannelFile(filePath, text, true, () =>
                 {
-                    foreach (var monitor in viewer.channelMonitors)
-                    {
-                        monitor?.AcknowledgeCurrentState();
-                    }
+                    viewer.channelMonitors[viewer.splitSingleFile ? 0 : channelIndex]?.AcknowledgeCurrentState();
                 })) return;
                 if (viewer.splitSingleFile)
                 {

@@ -506,8 +506,9 @@ public partial class MainWindow : Window
         var count = regex.Matches(editor.Text).Count;
         // Every "$" is doubled so the replacement text is inserted literally rather than read as a
         // group reference; "$1" stays "$1" in the result. Count is taken first because Replace
-        // does not return it.
-        if (count > 0) editor.Text = regex.Replace(editor.Text, ReplaceTextBox.Text.Replace("$", "$$"));
+        // does not return it. The document's text is replaced as one edit, so Undo takes the
+        // replacement back and earlier edits stay on the undo stack.
+        if (count > 0) editor.Document.Replace(0, editor.Document.TextLength, regex.Replace(editor.Text, ReplaceTextBox.Text.Replace("$", "$$")));
         SearchStatusText.Text = $"{count} Ersetzung(en)";
     }
 

@@ -193,7 +193,7 @@ public partial class TurningContourWindow : Window
         var projections = material.Select(point => normalZ * point.Z + normalX * point.X).ToArray();
         var minimumProjection = projections.Min();
         var maximumProjection = projections.Max();
-        var projectionStep = depthOfCut * 2.0;
+        var projectionStep = depthOfCut * Math.Sqrt(4 * normalX * normalX + normalZ * normalZ);
         // Half the ray covers 1.5 times the stock diagonal, so the sampled line always crosses the
         // whole stock whatever the angle. For 60 × 100 that is about 174.9 each way.
         var rayLength = Math.Sqrt(_length * _length + _diameter * _diameter) * 1.5;
@@ -201,8 +201,9 @@ public partial class TurningContourWindow : Window
         var safetyCounter = 500;
 
         // Each pass is a line at a fixed projection onto the cut normal, stepping down from the
-        // outer material edge by twice the depth of cut, because X is a diameter. With depth 2,
-        // passes lie 4 diameter units apart. The counter caps the loop at 500 passes.
+        // outer material edge so that passes lie the depth of cut apart on the part. X is a
+        // diameter, so at 0° the step is twice the depth (depth 2 gives 4 diameter units) and at
+        // 90° it is the depth itself. The counter caps the loop at 500 passes.
         while (projection > minimumProjection && safetyCounter-- > 0)
         {
             List<ContourPoint>? segment = null;
@@ -355,9 +356,12 @@ public partial class TurningContourWindow : Window
     private List<ContourPoint> CreateMaterialPolygon()
     {
         // Points are sorted by Z, so the click order is ignored when building the material region.
-        // The polygon is the stock top edge at full diameter, closed back along the contour from Z
-        // 0 toward -length.
-        var machined = CreateMachinedContour().OrderBy(point => point.Z).ToList();
+        // A contour placed from right to left is turned round first, so points with equal Z, as on
+        // a shoulder, keep their order along the contour. The polygon is the stock top edge at
+        // full diameter, closed back along the contour from Z 0 toward -length.
+        var contour = CreateMachinedContour();
+        if (contour[0].Z > contour[^1].Z) contour.Reverse();
+        var machined = contour.OrderBy(point => point.Z).ToList();
         var polygon = new List<ContourPoint>
         {
             new(_diameter, -_length),

@@ -28,7 +28,7 @@ internal static class ArcDirectionSwapService
     /// Each match is one line plus its ending; the final match at end of text can be empty, and the
     /// loops skip it so line numbers stay 1-based and match FindCandidates.
     /// </summary>
-    private static readonly Regex LineRegex = new(@".*(?:\r\n|\n|\r|$)", RegexOptions.Compiled);
+    private static readonly Regex LineRegex = new(@"[^\r\n]*(?:\r\n|\n|\r|$)", RegexOptions.Compiled);
 
     /// <summary>
     /// Lists lines that hold at least one swappable code outside comments; line numbers count from

@@ -205,21 +205,19 @@ internal static class ChannelSynchronizationService
         {
             // The lookbehind stops an identifier from matching inside a longer word, for example
             // "M" within "ZM". The number may follow an opening bracket, and it is optional.
-            var match = Regex.Match(
+            // With ranges configured, a marker without a number or outside every range does not
+            // count, and a later marker on the line is tried. Without ranges, the first marker
+            // counts with any number, or none.
+            var match = Regex.Matches(
                 code,
                 @"(?<![A-Za-z_])" + Regex.Escape(rule.Identifier) + @"\s*(?:\(\s*)?(?<number>\d+)?",
-                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-            if (!match.Success) continue;
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
+                .FirstOrDefault(candidate => rule.Ranges.Count == 0 ||
+                    (int.TryParse(candidate.Groups["number"].Value, out int value) &&
+                     rule.Ranges.Any(range => value >= range.Start && value <= range.End)));
+            if (match == null) continue;
 
             string number = match.Groups["number"].Value;
-            // With ranges configured, a marker without a number or outside every range does not
-            // count. Without ranges, any number, or none, is accepted.
-            if (rule.Ranges.Count > 0)
-            {
-                if (!int.TryParse(number, out int value) ||
-                    !rule.Ranges.Any(range => value >= range.Start && value <= range.End))
-                    continue;
-            }
 
             // Longer references are tested first, so a combined reference wins over a shorter one
             // that is part of it.

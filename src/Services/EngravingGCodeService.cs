@@ -27,11 +27,11 @@ internal static class EngravingGCodeService
     {
         ['A'] = "abcefg", ['B'] = "abcdefg", ['C'] = "adef", ['D'] = "abcdef",
         ['E'] = "adefg", ['F'] = "aefg", ['G'] = "acdefg", ['H'] = "bcefg",
-        ['I'] = "alm", ['J'] = "bcde", ['K'] = "efhik", ['L'] = "def",
-        ['M'] = "befhi", ['N'] = "befk", ['O'] = "abcdef", ['P'] = "abefg",
+        ['I'] = "adlm", ['J'] = "bcde", ['K'] = "efhik", ['L'] = "def",
+        ['M'] = "bcefhi", ['N'] = "bcefhk", ['O'] = "abcdef", ['P'] = "abefg",
         ['Q'] = "abcdefk", ['R'] = "abefgk", ['S'] = "acdfg", ['T'] = "alm",
         ['U'] = "bcdef", ['V'] = "efjk", ['W'] = "bcefjk", ['X'] = "hijk",
-        ['Y'] = "him", ['Z'] = "adik", ['0'] = "abcdef", ['1'] = "bc",
+        ['Y'] = "him", ['Z'] = "adij", ['0'] = "abcdef", ['1'] = "bc",
         ['2'] = "abdeg", ['3'] = "abcdg", ['4'] = "bcfg", ['5'] = "acdfg",
         ['6'] = "acdefg", ['7'] = "abc", ['8'] = "abcdefg", ['9'] = "abcdfg",
         ['-'] = "g", ['_'] = "d", ['+'] = "glm", ['.'] = "n",
@@ -55,7 +55,7 @@ internal static class EngravingGCodeService
     {
         var glyphs = new Dictionary<char, Primitive[]>();
         glyphs['O'] = Circle(); glyphs['0'] = Circle();
-        glyphs['C'] = new[] { Arc(new(.65, 1), new(0, 1), new(.325, .5), false), Arc(new(0, 1), new(0, 0), new(.325, .5), false), Arc(new(0, 0), new(.65, 0), new(.325, .5), false) };
+        glyphs['C'] = new[] { Arc(new(.65, .675), new(0, .675), new(.325, .675), false), Line(new(0, .675), new(0, .325)), Arc(new(0, .325), new(.65, .325), new(.325, .325), false) };
         glyphs['D'] = new[] { Line(new(0, 0), new(0, 1)), Arc(new(0, 1), new(0, 0), new(0, .5), true) };
         glyphs['P'] = new[] { Line(new(0, 0), new(0, 1)), Arc(new(0, 1), new(0, .5), new(0, .75), true) };
         glyphs['B'] = new[] { Line(new(0, 0), new(0, 1)), Arc(new(0, 1), new(0, .5), new(0, .75), true), Arc(new(0, .5), new(0, 0), new(0, .25), true) };
@@ -66,17 +66,17 @@ internal static class EngravingGCodeService
         glyphs['3'] = new[] { Arc(new(0, 1), new(0, .5), new(0, .75), true), Arc(new(0, .5), new(0, 0), new(0, .25), true) };
         glyphs['8'] = new[] { Arc(new(.325, 1), new(.325, .5), new(.325, .75), true), Arc(new(.325, .5), new(.325, 1), new(.325, .75), true), Arc(new(.325, .5), new(.325, 0), new(.325, .25), true), Arc(new(.325, 0), new(.325, .5), new(.325, .25), true) };
         glyphs['6'] = new[] { Arc(new(.65, 1), new(0, .5), new(.325, .75), false), Line(new(0, .5), new(.325, .5)), Arc(new(.325, .5), new(.325, 0), new(.325, .25), false), Arc(new(.325, 0), new(.325, .5), new(.325, .25), false) };
-        glyphs['9'] = new[] { Arc(new(.325, 1), new(.325, .5), new(.325, .75), true), Arc(new(.325, .5), new(.325, 1), new(.325, .75), true), Line(new(.65, .75), new(.65, 0)) };
-        glyphs['S'] = new[] { Arc(new(.65, 1), new(0, .5), new(.325, .75), false), Arc(new(0, .5), new(.65, 0), new(.325, .25), false) };
+        glyphs['9'] = new[] { Arc(new(.325, 1), new(.325, .5), new(.325, .75), true), Arc(new(.325, .5), new(.325, 1), new(.325, .75), true), Line(new(.575, .75), new(.575, 0)) };
+        glyphs['S'] = new[] { Arc(new(.65, 1), new(0, .5), new(.325, .75), false), Arc(new(0, .5), new(.65, 0), new(.325, .25), true) };
         glyphs['U'] = new[] { Line(new(0, 1), new(0, .325)), Arc(new(0, .325), new(.65, .325), new(.325, .325), false), Line(new(.65, .325), new(.65, 1)) };
         return glyphs;
     }
 
     /// <summary>
-    /// A full circle is split into two clockwise half arcs, because an arc whose start and end
-    /// coincide would be ambiguous as a single move.
+    /// The round outline is two clockwise half arcs of the cell's width joined by straight sides,
+    /// so it fills the 0.65 wide cell at full height without reaching into the next one.
     /// </summary>
-    private static Primitive[] Circle() => new[] { Arc(new(.325, 1), new(.325, 0), new(.325, .5), true), Arc(new(.325, 0), new(.325, 1), new(.325, .5), true) };
+    private static Primitive[] Circle() => new[] { Arc(new(0, .675), new(.65, .675), new(.325, .675), true), Line(new(.65, .675), new(.65, .325)), Arc(new(.65, .325), new(0, .325), new(.325, .325), true), Line(new(0, .325), new(0, .675)) };
 
     public static string Generate(double startZ, double centerX, double centerY, double engravingZ, double fontHeight,
         double plungeFeed, double engravingFeed, string text, EngravingDialect dialect)

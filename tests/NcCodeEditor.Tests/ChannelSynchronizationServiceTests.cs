@@ -35,6 +35,9 @@ public class ChannelSynchronizationServiceTests
         Assert.Equal([2, 5], result.HighlightedLines[0].Order());
         Assert.Equal([2, 5], result.HighlightedLines[1].Order());
         Assert.Equal(string.Join(Environment.NewLine, "", "M600", "M700", "", "M600", ""), result.Texts[0]);
+
+        // A word outside the ranges does not hide a marker later on the same line.
+        Assert.Equal(1, ChannelSynchronizationService.Build(["M3 M600", "X1\nM5 M600"], MCodes).SynchronizedMarkerCount);
     }
 
     [Fact]
