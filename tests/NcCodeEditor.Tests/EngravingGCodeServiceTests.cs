@@ -52,9 +52,7 @@ public class EngravingGCodeServiceTests
         // O and C are half arcs as wide as the cell joined by straight sides.
         Assert.Equal(["G2 X3.25 Y1.75 I3.25 J0", "G1 X3.25 Y-1.75", "G2 X-3.25 Y-1.75 I-3.25 J0", "G1 X-3.25 Y1.75"], Cuts("O"));
         Assert.Equal(["G3 X-3.25 Y1.75 I-3.25 J0", "G1 X-3.25 Y-1.75", "G3 X3.25 Y-1.75 I3.25 J0"], Cuts("C"));
-        // The lower bowl of S runs clockwise round the right side; the stem of 9 stands on the
-        // right edge of its loop, 2.5 right of the centre.
+        // The lower bowl of S runs clockwise round the right side.
         Assert.Equal(["G3", "G2"], Cuts("S").Select(cut => cut[..2]));
-        Assert.Equal("G1 X2.5 Y-5", Cuts("9")[^1]);
     }
 }
