@@ -221,7 +221,7 @@ public partial class MainWindow
             // contexts; the controls below are hooked to their members.
             var viewerContext = new ChannelViewerContext
             {
-                lt = new ChannelViewerTabContext { lq = this, channelViewer = channelViewer, fileNames = fileNames },
+                tabContext = new ChannelViewerTabContext { owner = this, channelViewer = channelViewer, fileNames = fileNames },
                 editors = editors,
                 savedChannelTexts = savedChannelTexts,
                 channelFilePaths = channelFilePaths,
@@ -343,14 +343,14 @@ public partial class MainWindow
     /// </summary>
     private sealed class ChannelViewerTabContext
     {
-        public MainWindow lq = null!;
+        public MainWindow owner = null!;
         public ChannelViewerTab channelViewer = null!;
         public string[] fileNames = null!;
     }
 
     private sealed partial class ChannelViewerContext
     {
-        public ChannelViewerTabContext lt = null!;
+        public ChannelViewerTabContext tabContext = null!;
         public List<(TextEditor Editor, NcHighlightingTransformer Highlighter)> editors = null!;
         /// <summary>
         /// Per channel, the text as last loaded or saved; an editor that differs is dirty.
@@ -390,7 +390,7 @@ public partial class MainWindow
         /// without changing the dirty marks, become editable again and lose the marker highlights
         /// and the joint scrolling.
         /// </summary>
-        internal void md()
+        internal void EndSynchronization()
         {
             if (!synchronizationActive) return;
             suppressChannelDirty = true;
@@ -420,15 +420,15 @@ public partial class MainWindow
         /// synchronized view and loads the file as the channel's text and saved state. A split
         /// file is split again with its separators and reloads every channel. Errors are shown.
         /// </summary>
-        internal void me(int channelIndex)
+        internal void ReloadExternallyChangedChannel(int channelIndex)
         {
             var path = channelFilePaths[channelIndex];
             var reloaded = splitSingleFile ? Enumerable.Range(0, editors.Count).ToList() : [channelIndex];
-            lt.lq.DocumentsTab.SelectedItem = lt.channelViewer.Tab;
-            var warning = reloaded.Any(lt.channelViewer.DirtyChannels.Contains)
+            tabContext.owner.DocumentsTab.SelectedItem = tabContext.channelViewer.Tab;
+            var warning = reloaded.Any(tabContext.channelViewer.DirtyChannels.Contains)
                 ? "\n\n" + LocalizationService.Text("Nicht gespeicherte Änderungen in diesem Kanal werden beim Neuladen verworfen.")
                 : string.Empty;
-            if (!lt.lq.ConfirmReloadAfterExternalChange(Path.GetFileName(path), warning))
+            if (!tabContext.owner.ConfirmReloadAfterExternalChange(Path.GetFileName(path), warning))
             {
                 return;
             }
@@ -439,24 +439,24 @@ public partial class MainWindow
                 IReadOnlyList<SplitChannel> channels = [];
                 if (splitSingleFile && (!ChannelFileSplitService.TrySplit(text, splitSeparators, out channels) || channels.Count != editors.Count))
                     throw new InvalidOperationException(LocalizationService.Text("Die geänderte Datei lässt sich nicht mehr in dieselben Kanäle aufteilen."));
-                md();
+                EndSynchronization();
                 suppressChannelDirty = true;
                 foreach (var index in reloaded)
                 {
                     var channelText = splitSingleFile ? channels[index].Text : text;
                     editors[index].Editor.Text = channelText;
                     savedChannelTexts[index] = channelText;
-                    lt.channelViewer.DirtyChannels.Remove(index);
+                    tabContext.channelViewer.DirtyChannels.Remove(index);
                 }
                 suppressChannelDirty = false;
-                if (lt.channelViewer.Tab != null)
-                    lt.channelViewer.Tab.Header = lt.lq.CreateChannelViewerHeader(lt.channelViewer);
-                lt.lq.UpdateWindowState();
+                if (tabContext.channelViewer.Tab != null)
+                    tabContext.channelViewer.Tab.Header = tabContext.owner.CreateChannelViewerHeader(tabContext.channelViewer);
+                tabContext.owner.UpdateWindowState();
             }
             catch (Exception exception)
             {
                 suppressChannelDirty = false;
-                MessageBox.Show(lt.lq, exception.Message, LocalizationService.Text("Datei konnte nicht neu geladen werden"), MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(tabContext.owner, exception.Message, LocalizationService.Text("Datei konnte nicht neu geladen werden"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -18,14 +18,14 @@ namespace NcCodeEditor
         {
             /// <summary>
             /// While synchronization is active the editors hold the aligned, read-only texts built
-            /// by ChannelSynchronizationService, so md() runs before any editor text is read for
-            /// saving.
+            /// by ChannelSynchronizationService, so EndSynchronization() runs before any editor
+            /// text is read for saving.
             /// </summary>
             internal bool SaveAllChannels()
             {
                 if (synchronizationActive)
                 {
-                    md();
+                    EndSynchronization();
                 }
                 // In split mode all channels live in one file: the joined text of every editor is
                 // written to the first path, and every channel counts as saved afterwards.
@@ -34,35 +34,35 @@ namespace NcCodeEditor
                     var combinedText = ChannelFileSplitService.Join(editors.Select(item => item.Item1.Text));
                     // On failure nothing is marked as saved, so every channel keeps its dirty
                     // state.
-                    if (!lt.lq.SaveChannelFile(channelFilePaths[0], combinedText, false, AcknowledgeChannelMonitors)) return false;
+                    if (!tabContext.owner.SaveChannelFile(channelFilePaths[0], combinedText, false, AcknowledgeChannelMonitors)) return false;
                     for (var index = 0; index < editors.Count; index++)
                     {
                         savedChannelTexts[index] = editors[index].Item1.Text;
                     }
-                    lt.channelViewer.DirtyChannels.Clear();
+                    tabContext.channelViewer.DirtyChannels.Clear();
                 }
                 else
                 {
                     // The dirty set is copied with ToList because entries are removed inside the
                     // loop. Channels are saved in ascending order; if one fails, the lower ones
                     // are already saved and cleared while that one and all higher ones stay dirty.
-                    foreach (var index in lt.channelViewer.DirtyChannels.OrderBy(channel => channel).ToList())
+                    foreach (var index in tabContext.channelViewer.DirtyChannels.OrderBy(channel => channel).ToList())
                     {
                         // Each foreach pass has its own index variable, so the callback
                         // acknowledges only the monitor of the channel being written, and a null
                         // monitor is skipped.
-                        if (!lt.lq.SaveChannelFile(channelFilePaths[index], editors[index].Item1.Text, false, () => channelMonitors[index]?.AcknowledgeCurrentState())) return false;
+                        if (!tabContext.owner.SaveChannelFile(channelFilePaths[index], editors[index].Item1.Text, false, () => channelMonitors[index]?.AcknowledgeCurrentState())) return false;
                         savedChannelTexts[index] = editors[index].Item1.Text;
-                        lt.channelViewer.DirtyChannels.Remove(index);
+                        tabContext.channelViewer.DirtyChannels.Remove(index);
                     }
                 }
                 // The tab header and window state are refreshed only after a save in which every
                 // write succeeded; an early return leaves them unchanged.
-                if (lt.channelViewer.Tab != null)
+                if (tabContext.channelViewer.Tab != null)
                 {
-                    lt.channelViewer.Tab.Header = lt.lq.CreateChannelViewerHeader(lt.channelViewer);
+                    tabContext.channelViewer.Tab.Header = tabContext.owner.CreateChannelViewerHeader(tabContext.channelViewer);
                 }
-                lt.lq.UpdateWindowState();
+                tabContext.owner.UpdateWindowState();
                 return true;
             }
 
@@ -118,41 +118,41 @@ namespace NcCodeEditor
                 // The source is cleared first because the same list instance is assigned again;
                 // without that the box does not pick up entries added or removed in the settings.
                 scenarioBox.ItemsSource = null;
-                scenarioBox.ItemsSource = lt.lq._settings.ChannelSyncScenarios;
-                scenarioBox.IsEnabled = lt.lq._settings.ChannelSyncScenarios.Count > 0;
+                scenarioBox.ItemsSource = tabContext.owner._settings.ChannelSyncScenarios;
+                scenarioBox.IsEnabled = tabContext.owner._settings.ChannelSyncScenarios.Count > 0;
                 // The previous selection is kept by Id. If that Id is missing or null, the first
                 // scenario is selected, and on an empty list the selection becomes null.
-                scenarioBox.SelectedItem = lt.lq._settings.ChannelSyncScenarios.FirstOrDefault(scenario => scenario.Id == scenarioId)
-                    ?? lt.lq._settings.ChannelSyncScenarios.FirstOrDefault();
+                scenarioBox.SelectedItem = tabContext.owner._settings.ChannelSyncScenarios.FirstOrDefault(scenario => scenario.Id == scenarioId)
+                    ?? tabContext.owner._settings.ChannelSyncScenarios.FirstOrDefault();
                 ShowScenarioDetails(scenarioBox.SelectedItem as ChannelSyncScenario);
             }
 
             internal void ScenarioBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
             {
-                md();
+                EndSynchronization();
                 var scenario = scenarioBox.SelectedItem as ChannelSyncScenario;
                 ShowScenarioDetails(scenario);
                 // suppressScenarioSave is set while ApplyChannelSettings reloads the list, so the
                 // selection change caused by the reload is not recorded as a recent viewer entry.
                 if (!suppressScenarioSave)
                 {
-                    lt.lq.AddRecentChannelViewer(lt.fileNames, scenario?.Id);
+                    tabContext.owner.AddRecentChannelViewer(tabContext.fileNames, scenario?.Id);
                 }
             }
 
             internal void SynchronizeButton_Click(object sender, RoutedEventArgs e)
             {
-                // The button toggles: while synchronization is active, a click calls md() and does
-                // nothing else.
+                // The button toggles: while synchronization is active, a click calls
+                // EndSynchronization() and does nothing else.
                 if (synchronizationActive)
                 {
-                    md();
+                    EndSynchronization();
                     return;
                 }
                 var scenario = scenarioBox.SelectedItem as ChannelSyncScenario;
                 if (scenario == null)
                 {
-                    MessageBox.Show(lt.lq, "Bitte zuerst eine Synchronisationskonfiguration auswählen.", "Channel Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(tabContext.owner, "Bitte zuerst eine Synchronisationskonfiguration auswählen.", "Channel Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
                 try
@@ -166,7 +166,7 @@ namespace NcCodeEditor
                     if (synchronization.SynchronizedMarkerCount == 0)
                     {
                         editableTexts = null;
-                        MessageBox.Show(lt.lq, "Es wurden keine gemeinsamen Synchronmarken in mindestens zwei Kanälen gefunden.", "Channel Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
+                        MessageBox.Show(tabContext.owner, "Es wurden keine gemeinsamen Synchronmarken in mindestens zwei Kanälen gefunden.", "Channel Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
                     for (var index = 0; index < editors.Count; index++)
@@ -202,7 +202,7 @@ namespace NcCodeEditor
                     // would leave later edits unable to mark channels dirty.
                     suppressChannelDirty = false;
                     editableTexts = null;
-                    MessageBox.Show(lt.lq, exception.Message, "Synchronisation konnte nicht erstellt werden", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(tabContext.owner, exception.Message, "Synchronisation konnte nicht erstellt werden", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
 
@@ -210,7 +210,7 @@ namespace NcCodeEditor
             {
                 foreach (var item in editors)
                 {
-                    lt.lq.ApplySettings(item.Item1, item.Item2);
+                    tabContext.owner.ApplySettings(item.Item1, item.Item2);
                 }
                 var scenarioId = (scenarioBox.SelectedItem as ChannelSyncScenario)?.Id;
                 // The reload changes SelectedItem and raises SelectionChanged. The flag prevents
@@ -219,7 +219,7 @@ namespace NcCodeEditor
                 suppressScenarioSave = true;
                 ReloadScenarios(scenarioId);
                 suppressScenarioSave = false;
-                lt.lq.AddRecentChannelViewer(lt.fileNames, (scenarioBox.SelectedItem as ChannelSyncScenario)?.Id);
+                tabContext.owner.AddRecentChannelViewer(tabContext.fileNames, (scenarioBox.SelectedItem as ChannelSyncScenario)?.Id);
             }
 
             internal PrintJob CreatePrintJob()
@@ -238,7 +238,7 @@ namespace NcCodeEditor
                     columns.Add(new PrintColumn(channelLabels[index], editors[index].Item1.Text, highlights));
                 }
                 // The title is prefixed only while synchronization is active.
-                return new PrintJob(synchronizationActive ? "Synchronisierte Darstellung – " + lt.channelViewer.DisplayName : lt.channelViewer.DisplayName, columns);
+                return new PrintJob(synchronizationActive ? "Synchronisierte Darstellung – " + tabContext.channelViewer.DisplayName : tabContext.channelViewer.DisplayName, columns);
             }
         }
 
@@ -252,7 +252,7 @@ namespace NcCodeEditor
             internal void Editor_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
             {
                 viewer.lastActiveChannelEditor = editor;
-                viewer.lt.channelViewer.LastActiveEditor = editor;
+                viewer.tabContext.channelViewer.LastActiveEditor = editor;
             }
 
             internal void Editor_TextChanged(object sender, EventArgs e)
@@ -264,17 +264,17 @@ namespace NcCodeEditor
                 // to the saved content clears the dirty mark again.
                 if (string.Equals(editor.Text, viewer.savedChannelTexts[channelIndex], StringComparison.Ordinal))
                 {
-                    viewer.lt.channelViewer.DirtyChannels.Remove(channelIndex);
+                    viewer.tabContext.channelViewer.DirtyChannels.Remove(channelIndex);
                 }
                 else
                 {
-                    viewer.lt.channelViewer.DirtyChannels.Add(channelIndex);
+                    viewer.tabContext.channelViewer.DirtyChannels.Add(channelIndex);
                 }
-                if (viewer.lt.channelViewer.Tab != null)
+                if (viewer.tabContext.channelViewer.Tab != null)
                 {
-                    viewer.lt.channelViewer.Tab.Header = viewer.lt.lq.CreateChannelViewerHeader(viewer.lt.channelViewer);
+                    viewer.tabContext.channelViewer.Tab.Header = viewer.tabContext.owner.CreateChannelViewerHeader(viewer.tabContext.channelViewer);
                 }
-                viewer.lt.lq.UpdateWindowState();
+                viewer.tabContext.owner.UpdateWindowState();
             }
 
             internal void SaveChannel()
@@ -283,7 +283,7 @@ namespace NcCodeEditor
                 // written to the file.
                 if (viewer.synchronizationActive)
                 {
-                    MessageBox.Show(viewer.lt.lq, "Bitte zuerst die Synchronisationsansicht beenden. Danach kann das bearbeitbare Programm gespeichert werden.", "Channel Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(viewer.tabContext.owner, "Bitte zuerst die Synchronisationsansicht beenden. Danach kann das bearbeitbare Programm gespeichert werden.", "Channel Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
                 // In split mode the whole joined file is written, so saving one channel saves all
@@ -291,7 +291,7 @@ namespace NcCodeEditor
                 var text = viewer.splitSingleFile ? ChannelFileSplitService.Join(viewer.editors.Select(item => item.Item1.Text)) : editor.Text;
                 // Only the monitor of the file just written is acknowledged; a split file has its
                 // one monitor at index 0, so a change to another channel's file is still reported.
-                if (!viewer.lt.lq.SaveChannelFile(filePath, text, true, () =>
+                if (!viewer.tabContext.owner.SaveChannelFile(filePath, text, true, () =>
                 {
                     viewer.channelMonitors[viewer.splitSingleFile ? 0 : channelIndex]?.AcknowledgeCurrentState();
                 })) return;
@@ -301,18 +301,18 @@ namespace NcCodeEditor
                     {
                         viewer.savedChannelTexts[index] = viewer.editors[index].Item1.Text;
                     }
-                    viewer.lt.channelViewer.DirtyChannels.Clear();
+                    viewer.tabContext.channelViewer.DirtyChannels.Clear();
                 }
                 else
                 {
                     viewer.savedChannelTexts[channelIndex] = editor.Text;
-                    viewer.lt.channelViewer.DirtyChannels.Remove(channelIndex);
+                    viewer.tabContext.channelViewer.DirtyChannels.Remove(channelIndex);
                 }
-                if (viewer.lt.channelViewer.Tab != null)
+                if (viewer.tabContext.channelViewer.Tab != null)
                 {
-                    viewer.lt.channelViewer.Tab.Header = viewer.lt.lq.CreateChannelViewerHeader(viewer.lt.channelViewer);
+                    viewer.tabContext.channelViewer.Tab.Header = viewer.tabContext.owner.CreateChannelViewerHeader(viewer.tabContext.channelViewer);
                 }
-                viewer.lt.lq.UpdateWindowState();
+                viewer.tabContext.owner.UpdateWindowState();
             }
         }
 
@@ -323,7 +323,7 @@ namespace NcCodeEditor
 
             internal void InvokeChannelAction()
             {
-                viewer.me(channelIndex);
+                viewer.ReloadExternallyChangedChannel(channelIndex);
             }
         }
 
