@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using NcCodeEditor.Models;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Rendering;
 using Microsoft.Win32;
 using NcCodeEditor.Comparison;

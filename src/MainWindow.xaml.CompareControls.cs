@@ -10,8 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using NcCodeEditor.Comparison;
 using NcCodeEditor.Models;
 using NcCodeEditor.Services;

@@ -3,7 +3,6 @@ using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Rendering;
 using NcCodeEditor.Comparison;
-using WpfPrintColors = System.Windows.Media;
 
 namespace NcCodeEditor.Services;
 

@@ -104,8 +104,3 @@ namespace ICSharpCode.AvalonEdit
             ScrollToVerticalOffset((line - 1) * TextArea.TextView.DefaultLineHeight);
     }
 }
-
-// Namespaces that NCEdit's using directives name; the stand-in has nothing in them.
-namespace ICSharpCode.AvalonEdit.Highlighting { }
-namespace ICSharpCode.AvalonEdit.Highlighting.Xshd { }
-namespace ICSharpCode.AvalonEdit.Folding { }
