@@ -242,17 +242,15 @@ public partial class MainWindow
                     grid.Children.Add(splitter);
                 }
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 180 });
-                int capturedChannelIndex = channelIndex;
-                var editor = CreateChannelEditor(sourceTexts[capturedChannelIndex], out var highlighter);
-                var editorContext = new ChannelEditorContext { editor = editor, channelIndex = capturedChannelIndex, filePath = channelFilePaths[capturedChannelIndex], viewer = viewerContext };
+                var editor = CreateChannelEditor(sourceTexts[channelIndex], out var highlighter);
+                var editorContext = new ChannelEditorContext { editor = editor, channelIndex = channelIndex, filePath = channelFilePaths[channelIndex], viewer = viewerContext };
                 // Focus decides which editor Undo and Redo act on; an edit updates the channel's
                 // dirty mark against its saved text.
                 editor.GotKeyboardFocus += editorContext.Editor_GotKeyboardFocus;
                 editor.TextChanged += editorContext.Editor_TextChanged;
                 editors.Add((editor, highlighter));
-                string? channelFilePath = channelFilePaths[capturedChannelIndex];
-                var panel = CreateComparePanel(channelLabels[capturedChannelIndex], editor, editorContext.SaveChannel, null, null, channelFilePath);
-                panel.ToolTip = splitSingleFile ? fileNames[0] + " (" + channelLabels[capturedChannelIndex] + ")" : channelFilePaths[capturedChannelIndex];
+                var panel = CreateComparePanel(channelLabels[channelIndex], editor, editorContext.SaveChannel, null, null, channelFilePaths[channelIndex]);
+                panel.ToolTip = splitSingleFile ? fileNames[0] + " (" + channelLabels[channelIndex] + ")" : channelFilePaths[channelIndex];
                 Grid.SetColumn(panel, channelIndex * 2);
                 grid.Children.Add(panel);
             }

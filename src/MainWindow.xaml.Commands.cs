@@ -279,12 +279,12 @@ public partial class MainWindow : Window
 
     private void RestoreWindowPlacement()
     {
-        NcCodeEditor.Services.WindowPlacementService.Restore(this, _settings);
+        WindowPlacementService.Restore(this, _settings);
     }
 
     private void SaveWindowPlacement()
     {
-        NcCodeEditor.Services.WindowPlacementService.Capture(this, _settings);
+        WindowPlacementService.Capture(this, _settings);
     }
 
     private void DocumentsTab_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -647,12 +647,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!(DocumentsTab.SelectedItem is TabItem channelTab))
-        {
-            return;
-        }
-
-        if (channelTab.Tag is ChannelViewerTab channelViewerTab && channelViewerTab.CanUndo?.Invoke() == true)
+        if (tab.Tag is ChannelViewerTab channelViewerTab && channelViewerTab.CanUndo?.Invoke() == true)
         {
             channelViewerTab.Undo?.Invoke();
         }
@@ -679,12 +674,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!(DocumentsTab.SelectedItem is TabItem channelTab))
-        {
-            return;
-        }
-
-        if (channelTab.Tag is ChannelViewerTab channelViewerTab && channelViewerTab.CanRedo?.Invoke() == true)
+        if (tab.Tag is ChannelViewerTab channelViewerTab && channelViewerTab.CanRedo?.Invoke() == true)
         {
             channelViewerTab.Redo?.Invoke();
         }

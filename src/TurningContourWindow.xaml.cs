@@ -226,12 +226,9 @@ public partial class TurningContourWindow : Window
                 if (segment is { Count: > 1 })
                 {
                     _toolpaths.Add(segment);
-                    segment = null;
                 }
-                else
-                {
-                    segment = null;
-                }
+
+                segment = null;
             }
 
             if (segment is { Count: > 1 })
