@@ -21,7 +21,7 @@ public partial class EngravingWindow : Window
         _settings = settings;
         InitializeComponent();
         HeidenhainBox.IsChecked = string.Equals(settings.EngravingDialect, "Heidenhain", StringComparison.OrdinalIgnoreCase);
-        IsoBox.IsChecked = !HeidenhainBox.IsChecked == true;
+        IsoBox.IsChecked = HeidenhainBox.IsChecked != true;
         StartZBox.Text = FormatSetting(settings.EngravingStartZ);
         CenterXBox.Text = FormatSetting(settings.EngravingCenterX);
         CenterYBox.Text = FormatSetting(settings.EngravingCenterY);

@@ -19,11 +19,11 @@ namespace NcCodeEditor;
 
 public partial class MainWindow : Window
 {
-    private ICSharpCode.AvalonEdit.TextEditor CreateComparisonEditor(IEnumerable<string> lines, List<DiffLineInfo> infoList, Func<int, bool> isMissingLine)
+    private TextEditor CreateComparisonEditor(IEnumerable<string> lines, List<DiffLineInfo> infoList, Func<int, bool> isMissingLine)
     {
         // Null entries become a single space so the line count, and therefore the row alignment
         // with infoList, stays the same.
-        var editor = new ICSharpCode.AvalonEdit.TextEditor
+        var editor = new TextEditor
         {
             FontFamily = new FontFamily(_settings.FontFamily),
             FontSize = _settings.FontSize,
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
             : $"{Math.Max(1, elapsed.TotalMilliseconds):0} ms";
     }
 
-    private static void UpdateComparisonEditorText(ICSharpCode.AvalonEdit.TextEditor editor, IEnumerable<string> lines)
+    private static void UpdateComparisonEditorText(TextEditor editor, IEnumerable<string> lines)
     {
         // Replacing Text resets the scroll position, so both offsets are saved first and restored
         // afterwards to keep the view in place.
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
         IReadOnlyList<DiffRow> rows,
         IReadOnlyList<DiffLineInfo> leftInfos,
         IReadOnlyList<DiffLineInfo> rightInfos,
-        ICSharpCode.AvalonEdit.TextEditor positionEditor,
+        TextEditor positionEditor,
         Action<int, int, bool> merge)
     {
         canvas.Children.Clear();
@@ -259,9 +259,9 @@ public partial class MainWindow : Window
         };
     }
 
-    private static bool RenderSelectionMergeArrow(Canvas canvas, ICSharpCode.AvalonEdit.TextEditor leftEditor, ICSharpCode.AvalonEdit.TextEditor rightEditor, Action<bool> mergeSelection)
+    private static bool RenderSelectionMergeArrow(Canvas canvas, TextEditor leftEditor, TextEditor rightEditor, Action<bool> mergeSelection)
     {
-        ICSharpCode.AvalonEdit.TextEditor? source = null;
+        TextEditor? source = null;
         var leftToRight = true;
         // The left selection wins when the left editor has focus, or when the right editor has no
         // selection; otherwise the right selection is used.
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
         return new Viewbox { Width = 16, Height = 16, Child = glyph };
     }
 
-    private static Border CreateComparePanel(string fileName, ICSharpCode.AvalonEdit.TextEditor editor, Action? saveAction, Action? openAction = null, Action<string>? dropAction = null, string? fullPath = null)
+    private static Border CreateComparePanel(string fileName, TextEditor editor, Action? saveAction, Action? openAction = null, Action<string>? dropAction = null, string? fullPath = null)
     {
         var dock = new DockPanel();
         var headerGrid = new Grid();
@@ -485,25 +485,25 @@ public partial class MainWindow : Window
         return panel;
     }
 
-    private static void SynchronizeScrolling(ICSharpCode.AvalonEdit.TextEditor left, ICSharpCode.AvalonEdit.TextEditor right)
+    private static void SynchronizeScrolling(TextEditor left, TextEditor right)
     {
         // The detach action is discarded, so these handlers stay attached for as long as the
         // editors exist.
         EnableSynchronizedScrolling([left, right]);
     }
 
-    private static Action EnableSynchronizedScrolling(IReadOnlyList<ICSharpCode.AvalonEdit.TextEditor> editors)
+    private static Action EnableSynchronizedScrolling(IReadOnlyList<TextEditor> editors)
     {
         // Reentrancy guard: while the dispatched callback is moving the other editors, their
         // ScrollOffsetChanged events must not schedule another round, or the editors would keep
         // echoing offsets back and forth.
         bool syncing = false;
         bool updateScheduled = false;
-        ICSharpCode.AvalonEdit.TextEditor? latestSource = null;
-        var handlers = new List<(ICSharpCode.AvalonEdit.TextEditor Editor, EventHandler Handler)>();
+        TextEditor? latestSource = null;
+        var handlers = new List<(TextEditor Editor, EventHandler Handler)>();
         bool enabled = true;
 
-        void ScheduleSynchronize(ICSharpCode.AvalonEdit.TextEditor source)
+        void ScheduleSynchronize(TextEditor source)
         {
             // The latest source is always recorded, even when a run is already queued, so the
             // queued callback copies the offsets of the editor that scrolled last rather than the

@@ -192,7 +192,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                MainWindow.ApplySmoothScrollWhenStable(rightEditor, target * lineHeight, suppressHighlightDuringAnimation: true);
+                ApplySmoothScrollWhenStable(rightEditor, target * lineHeight, suppressHighlightDuringAnimation: true);
             }
         }
 
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                 return;
             }
             rightEditor.TextArea.TextView.VisualLinesChanged -= OnRightViewLayoutChanged;
-            MainWindow.ApplySmoothScrollWhenStable(rightEditor, pendingRightOffset, suppressHighlightDuringAnimation: true);
+            ApplySmoothScrollWhenStable(rightEditor, pendingRightOffset, suppressHighlightDuringAnimation: true);
         }
 
         // Redraws follow the left editor's scrolling and layout, while clicks move the right
