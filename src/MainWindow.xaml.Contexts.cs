@@ -31,13 +31,13 @@ namespace NcCodeEditor
                 // written to the first path, and every channel counts as saved afterwards.
                 if (splitSingleFile)
                 {
-                    var combinedText = ChannelFileSplitService.Join(editors.Select(item => item.Item1.Text));
+                    var combinedText = ChannelFileSplitService.Join(editors.Select(item => item.Editor.Text));
                     // On failure nothing is marked as saved, so every channel keeps its dirty
                     // state.
                     if (!tabContext.owner.SaveChannelFile(channelFilePaths[0], combinedText, false, AcknowledgeChannelMonitors)) return false;
                     for (var index = 0; index < editors.Count; index++)
                     {
-                        savedChannelTexts[index] = editors[index].Item1.Text;
+                        savedChannelTexts[index] = editors[index].Editor.Text;
                     }
                     tabContext.channelViewer.DirtyChannels.Clear();
                 }
@@ -51,8 +51,8 @@ namespace NcCodeEditor
                         // Each foreach pass has its own index variable, so the callback
                         // acknowledges only the monitor of the channel being written, and a null
                         // monitor is skipped.
-                        if (!tabContext.owner.SaveChannelFile(channelFilePaths[index], editors[index].Item1.Text, false, () => channelMonitors[index]?.AcknowledgeCurrentState())) return false;
-                        savedChannelTexts[index] = editors[index].Item1.Text;
+                        if (!tabContext.owner.SaveChannelFile(channelFilePaths[index], editors[index].Editor.Text, false, () => channelMonitors[index]?.AcknowledgeCurrentState())) return false;
+                        savedChannelTexts[index] = editors[index].Editor.Text;
                         tabContext.channelViewer.DirtyChannels.Remove(index);
                     }
                 }
@@ -159,7 +159,7 @@ namespace NcCodeEditor
                 {
                     // The current, unaligned texts are kept in editableTexts before the editors
                     // are overwritten with aligned text.
-                    editableTexts = editors.Select(item => item.Item1.Text).ToList();
+                    editableTexts = editors.Select(item => item.Editor.Text).ToList();
                     var synchronization = ChannelSynchronizationService.Build(editableTexts, scenario);
                     // With no shared markers the editors are left untouched, and editableTexts is
                     // reset so no stale copy remains.
@@ -175,7 +175,7 @@ namespace NcCodeEditor
                         // changes from marking channels dirty, since the saved files have not
                         // changed.
                         suppressChannelDirty = true;
-                        var editor = editors[index].Item1;
+                        var editor = editors[index].Editor;
                         editor.Text = synchronization.Texts[index];
                         editor.IsReadOnly = true;
                         // Texts and HighlightedLines are indexed by channel in the same order as
@@ -188,7 +188,7 @@ namespace NcCodeEditor
                     suppressChannelDirty = false;
                     // The result of EnableSynchronizedScrolling is kept in
                     // stopSynchronizedScrolling so the scrolling link can be undone later.
-                    stopSynchronizedScrolling = EnableSynchronizedScrolling(editors.Select(item => item.Item1).ToList());
+                    stopSynchronizedScrolling = EnableSynchronizedScrolling(editors.Select(item => item.Editor).ToList());
                     activeSynchronization = synchronization;
                     synchronizationActive = true;
                     synchronizeButton.Content = "Synchronisation beenden";
@@ -210,7 +210,7 @@ namespace NcCodeEditor
             {
                 foreach (var item in editors)
                 {
-                    tabContext.owner.ApplySettings(item.Item1, item.Item2);
+                    tabContext.owner.ApplySettings(item.Editor, item.Highlighter);
                 }
                 var scenarioId = (scenarioBox.SelectedItem as ChannelSyncScenario)?.Id;
                 // The reload changes SelectedItem and raises SelectionChanged. The flag prevents
@@ -235,7 +235,7 @@ namespace NcCodeEditor
                     {
                         highlights = activeSynchronization.HighlightedLines[index].ToDictionary(line => line, _ => PrintLineHighlight.Synchronized);
                     }
-                    columns.Add(new PrintColumn(channelLabels[index], editors[index].Item1.Text, highlights));
+                    columns.Add(new PrintColumn(channelLabels[index], editors[index].Editor.Text, highlights));
                 }
                 // The title is prefixed only while synchronization is active.
                 return new PrintJob(synchronizationActive ? "Synchronisierte Darstellung – " + tabContext.channelViewer.DisplayName : tabContext.channelViewer.DisplayName, columns);
@@ -288,7 +288,7 @@ namespace NcCodeEditor
                 }
                 // In split mode the whole joined file is written, so saving one channel saves all
                 // channels and clears every dirty mark.
-                var text = viewer.splitSingleFile ? ChannelFileSplitService.Join(viewer.editors.Select(item => item.Item1.Text)) : editor.Text;
+                var text = viewer.splitSingleFile ? ChannelFileSplitService.Join(viewer.editors.Select(item => item.Editor.Text)) : editor.Text;
                 // Only the monitor of the file just written is acknowledged; a split file has its
                 // one monitor at index 0, so a change to another channel's file is still reported.
                 if (!viewer.tabContext.owner.SaveChannelFile(filePath, text, true, () =>
@@ -299,7 +299,7 @@ namespace NcCodeEditor
                 {
                     for (var index = 0; index < viewer.editors.Count; index++)
                     {
-                        viewer.savedChannelTexts[index] = viewer.editors[index].Item1.Text;
+                        viewer.savedChannelTexts[index] = viewer.editors[index].Editor.Text;
                     }
                     viewer.tabContext.channelViewer.DirtyChannels.Clear();
                 }
