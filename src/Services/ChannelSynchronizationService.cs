@@ -48,7 +48,7 @@ internal static class ChannelSynchronizationService
             }
         }
 
-        var padded = Enumerable.Range(0, texts.Count)
+        var highlightedLines = Enumerable.Range(0, texts.Count)
             .Select(_ => new HashSet<int>()).ToList();
 
         // Only keys seen in at least two channels become groups. A marker that only one channel
@@ -92,7 +92,7 @@ internal static class ChannelSynchronizationService
                 // Records the 1-based line number where this group's marker now sits in the
                 // channel, whether or not blank lines were inserted there, so every aligned marker
                 // line can be highlighted afterwards.
-                padded[item.ChannelIndex].Add(target + 1);
+                highlightedLines[item.ChannelIndex].Add(target + 1);
             }
         }
 
@@ -106,7 +106,7 @@ internal static class ChannelSynchronizationService
 
         return new ChannelSynchronizationResult(
             editableLines.Select(lines => string.Join(Environment.NewLine, lines)).ToList(),
-            padded.Select(lines => (IReadOnlySet<int>)lines).ToList(),
+            highlightedLines,
             groups.Count);
     }
 
