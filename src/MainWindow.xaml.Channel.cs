@@ -54,7 +54,7 @@ public partial class MainWindow
             var isComparison = item.Kind == "Comparison" && !string.IsNullOrEmpty(item.Path2);
             var isChannelViewer = item.Kind == "ChannelViewer" && item.Paths is { Count: >= 1 };
             var title = isChannelViewer ? string.Join("  |  ", item.Paths!.Select(Path.GetFileName)) : isComparison ? Path.GetFileName(item.Path1) + "  ⇄  " + Path.GetFileName(item.Path2!) : Path.GetFileName(item.Path1);
-            var safePaths = isChannelViewer ? string.Join(Environment.NewLine, item.Paths!) : isComparison ? item.Path1 + "\n" + item.Path2 : item.Path1;
+            var pathsToolTip = isChannelViewer ? string.Join(Environment.NewLine, item.Paths!) : isComparison ? item.Path1 + "\n" + item.Path2 : item.Path1;
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(34) });
             grid.ColumnDefinitions.Add(new ColumnDefinition());
@@ -64,7 +64,7 @@ public partial class MainWindow
             textPanel.Children.Add(new TextBlock { Text = isChannelViewer ? $"Channel Viewer mit {item.Paths!.Count} Kanälen" : isComparison ? "Programmvergleich" : item.Path1, Foreground = (Brush)FindResource("TextSecondary"), FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis });
             Grid.SetColumn(textPanel, 1);
             grid.Children.Add(textPanel);
-            var button = new Button { Content = grid, ToolTip = safePaths, HorizontalContentAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 2, 0, 2), Padding = new Thickness(10, 7, 48, 7) };
+            var button = new Button { Content = grid, ToolTip = pathsToolTip, HorizontalContentAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 2, 0, 2), Padding = new Thickness(10, 7, 48, 7) };
             button.Click += (_, _) => OpenRecentItem(item);
             var deleteIcon = new Viewbox
             {

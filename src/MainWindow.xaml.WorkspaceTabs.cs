@@ -208,13 +208,13 @@ namespace NcCodeEditor
                 // Alignment runs off the UI thread; the result comes back to the UI thread, where
                 // the editors are created.
                 var rows = await Task.Run(() => LineComparer.Align(leftLines, rightLines));
-                var leftSegments = rows.Select(row => new DiffLineInfo(row.LeftKind, row.LeftDiffStart, row.LeftDiffLength)).ToList();
-                var rightSegments = rows.Select(row => new DiffLineInfo(row.RightKind, row.RightDiffStart, row.RightDiffLength)).ToList();
+                var leftInfos = rows.Select(row => new DiffLineInfo(row.LeftKind, row.LeftDiffStart, row.LeftDiffLength)).ToList();
+                var rightInfos = rows.Select(row => new DiffLineInfo(row.RightKind, row.RightDiffStart, row.RightDiffLength)).ToList();
                 // Editor lines are 1-based while rows is 0-based, so line 1 maps to rows[0]; the
                 // predicate is true for padding rows where this side has no line, and false for
                 // any line beyond the aligned rows.
-                var leftEditor = CreateComparisonEditor(rows.Select(row => row.Left), leftSegments, line => line <= rows.Count && rows[line - 1].Left == null);
-                var rightEditor = CreateComparisonEditor(rows.Select(row => row.Right), rightSegments, line => line <= rows.Count && rows[line - 1].Right == null);
+                var leftEditor = CreateComparisonEditor(rows.Select(row => row.Left), leftInfos, line => line <= rows.Count && rows[line - 1].Left == null);
+                var rightEditor = CreateComparisonEditor(rows.Select(row => row.Right), rightInfos, line => line <= rows.Count && rows[line - 1].Right == null);
                 comparison.Editors = [leftEditor, rightEditor];
                 SynchronizeScrolling(leftEditor, rightEditor);
 
